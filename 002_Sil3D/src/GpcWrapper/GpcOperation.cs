@@ -1,0 +1,10 @@
+namespace GpcWrapper
+{
+    public enum GpcOperation
+    {
+        Difference,
+        Intersection,
+        XOr,
+        Union
+    }
+}

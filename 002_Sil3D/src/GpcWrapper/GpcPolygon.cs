@@ -1,0 +1,6 @@
+using System.Security;
+using MelsaTor;
+
+namespace GpcWrapper
+{
+}
