@@ -1,8 +1,20 @@
 /*
  * Plain 2D vertex and triangle-strip holders; vertices print as (X,Y).
  */
+using System.Runtime.InteropServices;
+
 namespace GpcWrapper
 {
+	/// <summary>
+	/// The native polygon clipper's functions (libgpc.so, built from stubs/gpc).
+	/// </summary>
+	public class GpcWrapper
+	{
+		[DllImport("gpc")]
+		public static extern void gpc_polygon_clip(GpcOperation op, ref gpc_polygon subject, ref gpc_polygon clip, ref gpc_polygon result);
+		[DllImport("gpc")]
+		public static extern void gpc_polygon_to_tristrip(ref gpc_polygon polygon, ref gpc_tristrip tristrip);
+	}
 	public struct Vertex
 	{
 		public double X, Y;
@@ -16,9 +28,9 @@ namespace GpcWrapper
 			return"("+X+","+Y+")";
 		}
 	}
-	public class Tristrip
+	public class VertexList
 	{
-		public int NofStrips;
-		public VertexList[] Strip;
+		public int NofVertices;
+		public Vertex[] Vertex;
 	}
 }

@@ -46,12 +46,12 @@ namespace Sil3D
 				if (distToClosestHandleSeg < minDist + 5 && distToClosestHandleSeg * input.Zoom < EDIT_HANDLE_DISTANCE)
 				{//We're closer to the handle than the closest edge
 					if (closestHandle.smoothingType == Spline.SmoothingType.Smooth) //if it's currently smooth
-						closestHandle.smoothingType = Spline.SmoothingType.Linear; //then change to poly
+						closestHandle.smoothingType = Spline.SmoothingType.Sharp; //then change to poly
 					else //if it's currently poly
 					{
 						closestHandle.smoothingType = Spline.SmoothingType.Smooth;
 						var nextHandle = closestHandleSil.spline.handles.GetCircularOffset(closestHandle, -1);
-						if (nextHandle.segmentToNextHandleSmoothingType == Spline.SmoothingType.Linear && closestHandle.segmentToNextHandleSmoothingType == Spline.SmoothingType.Linear)
+						if (nextHandle.segmentToNextHandleSmoothingType == Spline.SmoothingType.Sharp && closestHandle.segmentToNextHandleSmoothingType == Spline.SmoothingType.Sharp)
 						{ nextHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth; closestHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth; }
 					}
 
@@ -64,13 +64,13 @@ namespace Sil3D
 				if (minDist * input.Zoom < EDIT_HANDLE_DISTANCE)
 				{ //we're closer to the edge than the closest handle!
 					if (closestEdgeHandle.segmentToNextHandleSmoothingType == Spline.SmoothingType.Smooth) //if it's currently smooth
-						closestEdgeHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Linear; //then change to poly
+						closestEdgeHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Sharp; //then change to poly
 					else
 					{ //it's currently poly
 						closestEdgeHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth; //make it smooth
 																						   //make the next and previous handle smooth, which will cause bending around handles like that to look nicer
 						Spline.Handle nextHandle = closestEdgeSil.spline.handles.GetCircularOffset(closestEdgeHandle, 1);
-						if (closestEdgeHandle.smoothingType == Spline.SmoothingType.Linear && nextHandle.smoothingType == Spline.SmoothingType.Linear)
+						if (closestEdgeHandle.smoothingType == Spline.SmoothingType.Sharp && nextHandle.smoothingType == Spline.SmoothingType.Sharp)
 						{ closestEdgeHandle.smoothingType = Spline.SmoothingType.Smooth; nextHandle.smoothingType = Spline.SmoothingType.Smooth; }
 					}
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MelsaTor;
-using MelsaTor.Mesh;
+using static MelsaTor.Mesh;
 using Tao.OpenGl;
 using System.Xml.Serialization;
 using System.Drawing;
@@ -82,10 +82,10 @@ namespace Sil3D {
 							SilhouetteSegment ss = new SilhouetteSegment();
 							ss.a = e.a.pos;
 							ss.b = e.b.pos;
-							if(SmoothingType == PartSmoothingType.Sharp) {
+							if(SmoothingType == PartSmoothingType.noSmoothing) {
 								ss.smoothingType = FacetSmoothingType.Sharp;
 							} else {
-								ss.smoothingType = FacetSmoothingType.Round;
+								ss.smoothingType = FacetSmoothingType.Smooth;
 							}
 
 							ss.parent = gsil;
@@ -219,7 +219,7 @@ namespace Sil3D {
 			List<Silhouette> l = new List<Silhouette>(silhouettes);
 			foreach(Silhouette ss in l) {
 				foreach(Spline.Handle h in ss.spline.handles) {
-					h.segmentToNextHandleSurfaceType = FacetSmoothingType.Round;
+					h.segmentToNextHandleSurfaceType = FacetSmoothingType.Smooth;
 				}
 				ReceiveSilhouette(ss);
 			}

@@ -134,8 +134,8 @@ namespace Sil3D
 						for (int q = 0; q < 4; q++)
 						{
 							var h = sil.spline.AddHandle(pts[q]);	
-							h.smoothingType = Spline.SmoothingType.Angle;
-							h.segmentToNextHandleSmoothingType = Spline.SmoothingType.Angle;
+							h.smoothingType = Spline.SmoothingType.Sharp;
+							h.segmentToNextHandleSmoothingType = Spline.SmoothingType.Sharp;
 						}
 						// Closing the spline and generating its polygon must come before
 						// SmoothPolygon is read for the bounded polygon.

@@ -109,7 +109,7 @@ namespace Sil3D
 						{
 							SilhouetteInstance sil = sils.Where(s => s.selected && s.editable).ArgMin(s => s.spline.SmoothPolygon.Distance(input.MouseWorldPos));
 							Spline.Handle handle = null;
-							sil.spline.Distance(input.MouseWorldPos, ref handle);
+							sil.spline.Distance(input.MouseWorldPos, out handle);
 							Vector2 targetPos = sil.spline.SmoothPolygon.ClosestPointOnEdge(input.MouseWorldPos);
 							targetPos = editor.FindNearestGridPoint(targetPos);
 							if (sil.spline.handles.Any(h => sil.spline.handles.IndexOf(h) < sil.spline.handles.Count - 1 && h.position == targetPos))
@@ -262,7 +262,7 @@ namespace Sil3D
 		public void MakeCurrentMirrored()
 		{
 			currentlyBuildingSilhouette.spline.handles.RemoveAt(currentlyBuildingSilhouette.spline.handles.Count - 1);
-			currentlyBuildingSilhouette.spline.mirroring = Spline.MirroringType.Mirrored;
+			currentlyBuildingSilhouette.spline.mirroring = Spline.MirroringType.X;
 			currentlyBuildingSilhouette.spline.GeneratePolygon();
 			currentlyBuildingSilhouette.part.ReceiveSilhouette(currentlyBuildingSilhouette);
 			currentlyBuildingSilhouette = null;

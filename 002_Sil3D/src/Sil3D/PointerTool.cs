@@ -81,7 +81,7 @@ namespace Sil3D
 		{
 			if (needToRebuildSmoothSelectedParts) {
 				foreach (var part in Program.window.SelectedParts) {
-					if (part.SmoothingType != SilhouetteInstance.SmoothingType.PIXELATED)
+					if (part.SmoothingType != PartSmoothingType.noSmoothing)
 						Program.window.ConstructPart(part);
 				}
 				Program.window.renderBox.Invalidate(true);
@@ -127,7 +127,7 @@ namespace Sil3D
 				if (localSilhouettes.Where(s => s.selected && s.editable).Any(s => s.spline.SmoothPolygon.Distance(input.MouseWorldPos) * input.Zoom < HANDLE_EDIT_DISTANCE)) {
 					var silh = localSilhouettes.Where(s => s.selected && s.editable).ArgMin(s => s.spline.SmoothPolygon.Distance(input.MouseWorldPos));
 					Spline.Handle prevHandle = null;
-					silh.spline.Distance(input.MouseWorldPos, ref prevHandle);
+					silh.spline.Distance(input.MouseWorldPos, out prevHandle);
 
 					var closestPoint = silh.spline.SmoothPolygon.ClosestPointOnEdge(input.MouseWorldPos);
 					var targetPos = editor.FindNearestGridPoint(closestPoint);
@@ -135,8 +135,8 @@ namespace Sil3D
 					// Don't want points on top of each other. Then modifying one will mean you can't modify the other.
 					if (!silh.spline.handles.Any(h => silh.spline.handles.IndexOf(h) < silh.spline.handles.Count - 1 && h.position == targetPos)) {
 						var closestHandle = silh.spline.InsertHandle(targetPos, prevHandle);
-						closestHandle.smoothingType = Spline.SmoothingType.PIXELATED;
-						closestHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.PIXELATED;
+						closestHandle.smoothingType = Spline.SmoothingType.Sharp;
+						closestHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Sharp;
 						silh.spline.GeneratePolygon();
 						silh.ReceiveSpline(silh.spline);
 						Program.window.ConstructPart(silh.partInstance.part);
@@ -200,15 +200,15 @@ namespace Sil3D
 					}
 					var distHandleEdge = closestHandle.position.Distance(input.MouseWorldPos);
 					if ((distHandleEdge < closestSmoothedEdgeDist + 5) && distHandleEdge * input.Zoom < HANDLE_EDIT_DISTANCE) {
-						if (closestHandle.smoothingType == Spline.SmoothingType.SMOOTH)
-							closestHandle.smoothingType = Spline.SmoothingType.PIXELATED;
+						if (closestHandle.smoothingType == Spline.SmoothingType.Smooth)
+							closestHandle.smoothingType = Spline.SmoothingType.Sharp;
 						else {
-							closestHandle.smoothingType = Spline.SmoothingType.SMOOTH;
+							closestHandle.smoothingType = Spline.SmoothingType.Smooth;
 							var prevHandle = closestSil.spline.handles.GetCircularOffset(closestHandle, -1);
-							if (prevHandle.segmentToNextHandleSmoothingType == Spline.SmoothingType.PIXELATED
-								&& closestHandle.segmentToNextHandleSmoothingType == Spline.SmoothingType.PIXELATED) {
-								prevHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.SMOOTH;
-								closestHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.SMOOTH;
+							if (prevHandle.segmentToNextHandleSmoothingType == Spline.SmoothingType.Sharp
+								&& closestHandle.segmentToNextHandleSmoothingType == Spline.SmoothingType.Sharp) {
+								prevHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth;
+								closestHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth;
 							}
 						}
 
@@ -219,14 +219,14 @@ namespace Sil3D
 						Program.window.UpdateAll();
 					}
 					else if (closestSmoothedEdgeDist * input.Zoom < HANDLE_EDIT_DISTANCE) {
-						if (closestSmoothedEdgeHandle.segmentToNextHandleSmoothingType == Spline.SmoothingType.SMOOTH)
-							closestSmoothedEdgeHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.PIXELATED;
+						if (closestSmoothedEdgeHandle.segmentToNextHandleSmoothingType == Spline.SmoothingType.Smooth)
+							closestSmoothedEdgeHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Sharp;
 						else {
-							closestSmoothedEdgeHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.SMOOTH;
+							closestSmoothedEdgeHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth;
 							var nextHandle = closestSmoothedEdgeSil.spline.handles.GetCircularOffset(closestSmoothedEdgeHandle, +1);
-							if (closestSmoothedEdgeHandle.smoothingType == Spline.SmoothingType.PIXELATED && nextHandle.smoothingType == Spline.SmoothingType.PIXELATED) {
-								closestSmoothedEdgeHandle.smoothingType = Spline.SmoothingType.SMOOTH;
-								nextHandle.smoothingType = Spline.SmoothingType.SMOOTH;
+							if (closestSmoothedEdgeHandle.smoothingType == Spline.SmoothingType.Sharp && nextHandle.smoothingType == Spline.SmoothingType.Sharp) {
+								closestSmoothedEdgeHandle.smoothingType = Spline.SmoothingType.Smooth;
+								nextHandle.smoothingType = Spline.SmoothingType.Smooth;
 							}
 						}
 						closestSmoothedEdgeSil.spline.UpdateHandleTypes();
@@ -247,18 +247,18 @@ namespace Sil3D
 					pos = editor.FindNearestGridPoint(pos);
 
 					var handle = spline.AddHandle(pos);
-					handle.smoothingType = Spline.SmoothingType.PIXELATED;
-					handle.segmentToNextHandleSmoothingType = Spline.SmoothingType.PIXELATED;
+					handle.smoothingType = Spline.SmoothingType.Sharp;
+					handle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Sharp;
 					if (Control.ModifierKeys == Keys.Control) {
-						handle.smoothingType = Spline.SmoothingType.SMOOTH;
-						handle.segmentToNextHandleSmoothingType = Spline.SmoothingType.SMOOTH;
+						handle.smoothingType = Spline.SmoothingType.Smooth;
+						handle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth;
 					}
 
 					var nextHandle = spline.AddHandle(pos);
-					nextHandle.smoothingType = Spline.SmoothingType.PIXELATED;
-					nextHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.PIXELATED;
+					nextHandle.smoothingType = Spline.SmoothingType.Sharp;
+					nextHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Sharp;
 					if (Control.ModifierKeys == Keys.Control) {
-						nextHandle.smoothingType = Spline.SmoothingType.SMOOTH;
+						nextHandle.smoothingType = Spline.SmoothingType.Smooth;
 					}
 
 					spline.Closed = false;
@@ -293,24 +293,24 @@ namespace Sil3D
 						if (!currentlyBuildingSilhouette.spline.handles.Any(h => currentlyBuildingSilhouette.spline.handles.IndexOf(h) < currentlyBuildingSilhouette.spline.handles.Count - 1 && h.position == pos)) {
 							var prevHandle = currentlyBuildingSilhouette.spline.handles.GetLast();
 							if (Control.ModifierKeys == Keys.Control) {
-								prevHandle.smoothingType = Spline.SmoothingType.SMOOTH;
+								prevHandle.smoothingType = Spline.SmoothingType.Smooth;
 								var nextPrevHandle = currentlyBuildingSilhouette.spline.handles.GetCircularOffset(prevHandle, -1);
-								nextPrevHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.SMOOTH;
-								prevHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.SMOOTH;
+								nextPrevHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth;
+								prevHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth;
 							}
 							else {
-								prevHandle.smoothingType = Spline.SmoothingType.PIXELATED;
-								prevHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.PIXELATED;
+								prevHandle.smoothingType = Spline.SmoothingType.Sharp;
+								prevHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Sharp;
 							}
 							var handle = currentlyBuildingSilhouette.spline.AddHandle(pos);
-							handle.smoothingType = Spline.SmoothingType.PIXELATED; // preview
+							handle.smoothingType = Spline.SmoothingType.Sharp; // preview
 							if (Control.ModifierKeys == Keys.Control) {
-								handle.smoothingType = Spline.SmoothingType.SMOOTH;
-								handle.segmentToNextHandleSmoothingType = Spline.SmoothingType.SMOOTH;
+								handle.smoothingType = Spline.SmoothingType.Smooth;
+								handle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth;
 							}
 							else {
-								handle.smoothingType = Spline.SmoothingType.PIXELATED;
-								handle.segmentToNextHandleSmoothingType = Spline.SmoothingType.PIXELATED;
+								handle.smoothingType = Spline.SmoothingType.Sharp;
+								handle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Sharp;
 							}
 							currentlyBuildingSilhouette.spline.GeneratePolygon();
 							currentlyBuildingSilhouette.part.ReceiveSilhouette(currentlyBuildingSilhouette);
@@ -321,7 +321,7 @@ namespace Sil3D
 					}
 				}
 				else {
-					Silhouette clickedSil = null;
+					SilhouetteInstance clickedSil = null;
 
 					double closestDistance = 30 / input.Zoom;
 
@@ -428,11 +428,11 @@ namespace Sil3D
 				Spline.Handle lastHandle = curSpline.handles[curSpline.handles.Count - 1];
 				Spline.Handle prevHandle = curSpline.handles.GetCircularOffset(lastHandle, -1);
 				if (Control.ModifierKeys == Keys.Control) {
-					lastHandle.smoothingType = Spline.SmoothingType.SMOOTH;
-					prevHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.SMOOTH;
+					lastHandle.smoothingType = Spline.SmoothingType.Smooth;
+					prevHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth;
 				}
 				else
-					lastHandle.smoothingType = Spline.SmoothingType.PIXELATED;
+					lastHandle.smoothingType = Spline.SmoothingType.Sharp;
 
 				var targetPos = (cameraMatrix * new Vector3(editor.FindNearestGridPoint(input.MouseWorldPos), 0)).Vector2;
 
@@ -485,7 +485,7 @@ namespace Sil3D
 						grabbedSilhouette.ReceiveSpline(grabbedSilhouette.spline);
 
 						foreach (var part in Program.window.SelectedParts) {
-							if (part.SmoothingType == SilhouetteInstance.SmoothingType.PIXELATED)
+							if (part.SmoothingType == PartSmoothingType.noSmoothing)
 								Program.window.ConstructPart(part);
 							else
 								needToRebuildSmoothSelectedParts = true;

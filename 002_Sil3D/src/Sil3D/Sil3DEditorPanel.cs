@@ -499,7 +499,7 @@ public class Sil3DEditorPanel : UserControl
 						var screenPos = input.WorldSpaceToScreenSpace(handle.position).Point2 - new Point2(HANDLE_SIZE/2,HANDLE_SIZE/2);
 						Rectangle rect = new Rectangle(screenPos.Point, new Size(HANDLE_SIZE, HANDLE_SIZE));
 						if(Program.window.CurrentTool == Program.window.pointerTool) {
-							if(handle.smoothingType == Spline.SmoothingType.PLAIN) {
+							if(handle.smoothingType == Spline.SmoothingType.Sharp) {
 								e.Graphics.FillRectangle(Brushes.White, rect);
 								e.Graphics.DrawRectangle(Pens.Black, rect);
 							}
@@ -509,7 +509,7 @@ public class Sil3DEditorPanel : UserControl
 							}
 						}
 						else {
-							if(handle.smoothingType == Spline.SmoothingType.PLAIN) {
+							if(handle.smoothingType == Spline.SmoothingType.Sharp) {
 								e.Graphics.FillRectangle(Brushes.CornflowerBlue, rect);
 								e.Graphics.DrawRectangle(Pens.Black, rect);
 							}
@@ -573,13 +573,13 @@ public class Sil3DEditorPanel : UserControl
 						Pen pen = new Pen(Color.CornflowerBlue, 1);
 						// A square marks a PLAIN segment and a circle a ROUNDED one; other types
 						// get no marker.
-						if(handle.segmentToNextHandleSmoothingType == Spline.SmoothingType.PLAIN) {
+						if(handle.segmentToNextHandleSmoothingType == Spline.SmoothingType.Sharp) {
 							var screenPos = SilhouetteSpaceToScreenSpace(midEdgePoint) - new Vector2(HANDLE_SIZE/2, HANDLE_SIZE/2);
 							Rectangle rect = new Rectangle(screenPos.DrawingPoint, new Size(HANDLE_SIZE, HANDLE_SIZE));
 							e.Graphics.FillRectangle(Brushes.White, rect);
 							e.Graphics.DrawRectangle(pen, rect);
 						}
-						else if(handle.segmentToNextHandleSmoothingType == Spline.SmoothingType.ROUNDED) {
+						else if(handle.segmentToNextHandleSmoothingType == Spline.SmoothingType.Smooth) {
 							var screenPos = SilhouetteSpaceToScreenSpace(midEdgePoint) - new Vector2(HANDLE_SIZE/2, HANDLE_SIZE/2);
 							Rectangle rect = new Rectangle(screenPos.DrawingPoint, new Size(HANDLE_SIZE, HANDLE_SIZE));
 							e.Graphics.FillEllipse(Brushes.White, rect);

@@ -247,7 +247,7 @@ namespace Sil3D
                 Vector2 v2 = this.points[(i + 1) % NumPoints].Vector2;
 
                 double dUsed = 0;
-                Vector2 closest = GeometryFuncs.NearestPointOnLineSegment(v1, v2, pos, ref dUsed);
+                Vector2 closest = GeometryFuncs.NearestPointOnLineSegment(v1, v2, pos, out dUsed);
 
                 if (dUsed < distance) {
                     distance = dUsed;
@@ -422,7 +422,7 @@ namespace Sil3D
                 }
 
                 if (p2.Y < p1.Y) {
-                    HelperMethods.Swap(ref p1, ref p2);
+                    Tools.Swap(ref p1, ref p2);
                 }
 
                 if (p1.Y < y && p2.Y > y) {
@@ -862,7 +862,7 @@ namespace Sil3D
             }
             segments.Reverse();
             foreach (SilhouetteSegment s in segments) {
-                HelperMethods.Swap(ref s.a, ref s.b);
+                Tools.Swap(ref s.a, ref s.b);
             }
         }
 
