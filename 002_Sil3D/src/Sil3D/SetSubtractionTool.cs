@@ -13,7 +13,7 @@ namespace Sil3D
 		public override void OnEnable()
 		{
 			if (Program.window.SelectedParts.Count == 0)
-			{ System.Windows.MessageBox.Show("You must select a stroke first", "Error"); Program.window.CurrentTool = Program.window.pointerTool; Program.window.pointerRadioButton.Checked = true; }
+			{ System.Windows.Forms.MessageBox.Show("You must select a stroke first", "Error"); Program.window.CurrentTool = Program.window.pointerTool; Program.window.pointerRadioButton.Checked = true; }
 		}
 
 		public override void LmbDown(InputHandler input)
@@ -43,7 +43,7 @@ namespace Sil3D
 				{ //we found a silhouette close enough!
 
 					if (closestSilhouette.partInstance.part.type != Part.Type.Root) //ensures that a subtraction part can't be subtracted from
-					{ System.Windows.MessageBox.Show("You cannot make a part a subtraction from a subtraction part (for simplicity's sake).", "Error"); return; }
+					{ System.Windows.Forms.MessageBox.Show("You cannot make a part a subtraction from a subtraction part (for simplicity's sake).", "Error"); return; }
 
 					//do this to all selected parts!
 					foreach (Part part in Program.window.SelectedParts)

@@ -114,7 +114,7 @@ namespace Sil3D
 
       private void TutorialDialog_Load(object sender, EventArgs e)
         {
-          string[] tutorialFiles = Directory.GetFiles(@"data\", "tut*.rtf");
+          string[] tutorialFiles = Directory.GetFiles(@"data/", "tut*.rtf");
 
           tutorialPageScrollBar.Minimum = 0;
           tutorialPageScrollBar.Maximum = tutorialFiles.Length - 1;
@@ -125,7 +125,7 @@ namespace Sil3D
         }
       public void LoadPage(int page)
         {
-          string file = @"data\tut" + page + ".rtf";
+          string file = @"data/tut" + page + ".rtf";
 
           tutorialTextBox.Rtf = Tools.ReadEntireFile(file);
 
@@ -133,7 +133,7 @@ namespace Sil3D
 
           pageLabel.Text = (tutorialPageScrollBar.Value + 1) + " / " + (tutorialPageScrollBar.Maximum + 1);
 
-          string[] tutorialImageFiles = Directory.GetFiles(@"data\", "tut*.png");
+          string[] tutorialImageFiles = Directory.GetFiles(@"data/", "tut*.png");
 
           int bestPicture = -1;
           
@@ -142,7 +142,7 @@ namespace Sil3D
                   bestPicture = i;
 
           if (bestPicture != -1)
-              tutorialPictureBox.ImageLocation = @"data\tut" + bestPicture + ".png";
+              tutorialPictureBox.ImageLocation = @"data/tut" + bestPicture + ".png";
 
           currentPage = page;
         }
@@ -152,7 +152,7 @@ namespace Sil3D
         }
       private void loadCompletedStepButton_Click(object sender, EventArgs e)
         {
-          string[] tutorialFiles = Directory.GetFiles(@"data\", "tut*.xml");
+          string[] tutorialFiles = Directory.GetFiles(@"data/", "tut*.xml");
 
           int bestTut = -1;
           for (int i = 0; i <= currentPage; i++)
@@ -160,7 +160,7 @@ namespace Sil3D
                   bestTut = i;
 
           if (bestTut != -1)
-              Program.window.Open(@"data\tut" + bestTut + ".xml");
+              Program.window.Open(@"data/tut" + bestTut + ".xml");
         }
     }
 }
