@@ -560,9 +560,9 @@ namespace MelsaTor
 				{
 					GpcWrapper.gpc_vertex v = (GpcWrapper.gpc_vertex) System.Runtime.InteropServices.Marshal.PtrToStructure(pointer, typeof(GpcWrapper.gpc_vertex));
 					contour.AddVertex (new Vector2 (v.x, v.y));
-					pointer = (IntPtr)((int)pointer + System.Runtime.InteropServices.Marshal.SizeOf(v));
+					pointer = (IntPtr)((long)pointer + System.Runtime.InteropServices.Marshal.SizeOf(v));
 				}
-				pHole = (IntPtr)((int)pHole + System.Runtime.InteropServices.Marshal.SizeOf(contourList));
+				pHole = (IntPtr)((long)pHole + System.Runtime.InteropServices.Marshal.SizeOf(contourList));
 			}
 		}
 		protected GpcWrapper.gpc_polygon GpcPolygon
@@ -601,10 +601,10 @@ namespace MelsaTor
 						vertex.y = contours[cloop].vertices[vloop].pos.Y;
 						System.Runtime.InteropServices.Marshal.StructureToPtr(vertex, p, false);
 						//advance to next position;
-						p = (IntPtr)((int)p + System.Runtime.InteropServices.Marshal.SizeOf (vertex));
+						p = (IntPtr)((long)p + System.Runtime.InteropServices.Marshal.SizeOf (vertex));
 					}
 					System.Runtime.InteropServices.Marshal.StructureToPtr(vertexList, pointer, false);
-					pointer = (IntPtr)((int)pointer + System.Runtime.InteropServices.Marshal.SizeOf (vertexList));
+					pointer = (IntPtr)((long)pointer + System.Runtime.InteropServices.Marshal.SizeOf (vertexList));
 				}
 
 				return ret;
@@ -658,7 +658,7 @@ namespace MelsaTor
 				{
 					GpcWrapper.gpc_vertex v = (GpcWrapper.gpc_vertex) System.Runtime.InteropServices.Marshal.PtrToStructure (pVertex, typeof(GpcWrapper.gpc_vertex));
 					stripVertices.Add (new Vector2 (v.x, v.y));
-					pVertex = (IntPtr)((int)pVertex + System.Runtime.InteropServices.Marshal.SizeOf (v));
+					pVertex = (IntPtr)((long)pVertex + System.Runtime.InteropServices.Marshal.SizeOf (v));
 				}
 				for (int j = 2; j < stripVertices.Count; j++)
 				{
@@ -669,7 +669,7 @@ namespace MelsaTor
 					c.AddVertex (stripVertices[j]);
 					triangles.Add (poly);
 				}
-				pStrip = (IntPtr)((int)pStrip + System.Runtime.InteropServices.Marshal.SizeOf (lstrip));
+				pStrip = (IntPtr)((long)pStrip + System.Runtime.InteropServices.Marshal.SizeOf (lstrip));
 			}
 			return triangles;
 		}
