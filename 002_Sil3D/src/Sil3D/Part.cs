@@ -172,8 +172,8 @@ namespace Sil3D {
 
 		public BoundingBox3 FindBoundingBox(Vector3 ignoreView) {
 			BoundingBox3 bBox = new BoundingBox3();
-			bBox.min = new Vector3(100000, 100000, 100000);
-			bBox.max = new Vector3(-100000, -100000, -100000);
+			bBox.min = new Vector3(-100000, -100000, -100000);
+			bBox.max = new Vector3(100000, 100000, 100000);
 
 			foreach(Silhouette sil in silhouettes) {
 				Vector3 sz=sil.projection * Vector3.UNIT_Z;
