@@ -1,0 +1,381 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using MelsaTor;
+using Sil3D;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Sil3D.Tests
+{
+	/// <summary>
+	/// Runs Windows Forms work on one thread, as the program does, and drives a MainWindow through
+	/// its editors' InputHandlers and its menu.
+	/// </summary>
+	public static class Ui
+	{
+		static BlockingCollection<Action> queue = new BlockingCollection<Action>();
+
+		static Ui()
+		{
+			Thread thread = new Thread(() => { foreach (Action a in queue.GetConsumingEnumerable()) a(); });
+			thread.IsBackground = true;
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.Start();
+		}
+
+		public static void Run(Action<MainWindow> test)
+		{
+			Exception error = null;
+			ManualResetEvent done = new ManualResetEvent(false);
+			queue.Add(() =>
+			{
+				MainWindow window = null;
+				try
+				{
+					window = new MainWindow();
+					typeof(MainWindow).Assembly.GetType("Sil3D.Program").GetField("window").SetValue(null, window);
+					window.Show();
+					Application.DoEvents();
+					test(window);
+				}
+				catch (Exception e) { error = e; }
+				if (window != null) window.Dispose();
+				done.Set();
+			});
+			done.WaitOne();
+			if (error != null) throw new Exception(error.Message, error);
+		}
+
+		public static void Press(Sil3DEditorPanel editor, double x, double y, bool right = false)
+		{
+			Move(editor, x, y);
+			if (right) { editor.input.RmbState = true; editor.input.RmbState = false; }
+			else { editor.input.LmbState = true; editor.input.LmbState = false; }
+			Application.DoEvents();
+		}
+
+		public static void Move(Sil3DEditorPanel editor, double x, double y)
+		{
+			InputHandler input = editor.input;
+			input.MousePos = input.RenderBoxCenter + (new Vector2(x, y) - input.ScreenCenter) * input.Zoom;
+		}
+
+		public static void Square(MainWindow w, int view, double x0, double y0, double size)
+		{
+			w.toolRadioButtons[w.penTool].Checked = true;
+			Sil3DEditorPanel e = w.editors[view];
+			Press(e, x0, y0); Press(e, x0 + size, y0); Press(e, x0 + size, y0 + size); Press(e, x0, y0 + size); Press(e, x0, y0);
+		}
+
+		/// <summary>
+		/// Runs an action that opens modal dialogs, closing each one; returns their titles.
+		/// </summary>
+		public static string CloseDialogs(Action action)
+		{
+			string titles = "";
+			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+			timer.Interval = 300;
+			timer.Tick += (s, e) =>
+			{
+				foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !(f is MainWindow)).ToList())
+				{
+					titles += f.Text + ";";
+					f.Close();
+				}
+			};
+			timer.Start();
+			action();
+			timer.Stop();
+			return titles;
+		}
+
+		public static void Drag(Sil3DEditorPanel editor, double x0, double y0, double x1, double y1)
+		{
+			Move(editor, x0, y0);
+			editor.input.LmbState = true;
+			Move(editor, x1, y1);
+			editor.input.LmbState = false;
+			Application.DoEvents();
+		}
+
+		public static void Menu(MainWindow w, params string[] path)
+		{
+			ToolStripItemCollection items = w.menu.Items;
+			ToolStripMenuItem item = null;
+			foreach (string name in path)
+			{
+				item = items.OfType<ToolStripMenuItem>().First(i => i.Text == name);
+				items = item.DropDownItems;
+			}
+			item.PerformClick();
+			Application.DoEvents();
+		}
+	}
+
+	public class ProgramTests
+	{
+		[Fact]
+		public void PenDrawsAClosedPartWithAModel()
+		{
+			Ui.Run(w =>
+			{
+				Ui.Square(w, 0, -50, -50, 100);
+				Part part = w.AllParts.Single();
+				Assert.Equal(4, part.silhouettes.Single().spline.handles.Count);
+				Assert.True(part.silhouettes.Single().spline.Closed);
+			});
+		}
+
+		[Fact]
+		public void StartShowsEditorsToolsMenuAndMessages()
+		{
+			Ui.Run(w =>
+			{
+				Assert.Equal(Part.transformations, w.editors.Select(e => e.ProjectionMatrix).ToArray());
+				Assert.True(w.editors.All(e => e.Visible && e.input.target == e));
+				Assert.True(w.renderBox.Visible);
+				Assert.Equal(9, w.toolRadioButtons.Count);
+				Assert.True(w.pointerRadioButton.Checked);
+				Assert.Same(w.pointerTool, w.CurrentTool);
+				Assert.True(w.pointerTool.Enabled && !w.penTool.Enabled);
+				Assert.Equal(new[] { "File", "Edit", "Part", "Component", "Help" }, w.menu.Items.Cast<ToolStripItem>().Select(i => i.Text));
+				Logging.LogMessage(System.Drawing.Color.Red, "hello log");
+				Assert.Contains("hello log", w.messageTextBox.Text);
+				w.toolRadioButtons[w.penTool].Checked = true;
+				Assert.True(w.penTool.Enabled && !w.pointerTool.Enabled);
+			});
+		}
+
+		[Fact]
+		public void TimersMenuListsTimers()
+		{
+			Ui.Run(w =>
+			{
+				Timing.StartTimer("test timer");
+				Timing.StopTimer("test timer");
+				Ui.Menu(w, "Help", "Timers");
+				TimersWindow timers = Application.OpenForms.OfType<TimersWindow>().Single();
+				Assert.Contains(timers.list.Items.Cast<ListViewItem>(), i => i.Text == "test timer");
+				timers.Close();
+			});
+		}
+
+		[Fact]
+		public void AddNewPartStartsAnOpenOutlineThatThePointerCloses()
+		{
+			Ui.Run(w =>
+			{
+				w.toolRadioButtons[w.addNewPartTool].Checked = true;
+				Sil3DEditorPanel e = w.editors[0];
+				Ui.Press(e, 0, 0);
+				Assert.Same(w.pointerTool, w.CurrentTool);
+				Spline spline = w.AllParts.Single().silhouettes.Single().spline;
+				Assert.False(spline.Closed);
+				Ui.Press(e, 100, 0);
+				Ui.Press(e, 100, 100);
+				Ui.Press(e, 0, 0);
+				spline = w.AllParts.Single().silhouettes.Single().spline;
+				Assert.True(spline.Closed);
+				Assert.Equal(3, spline.handles.Count);
+			});
+		}
+
+		[Fact]
+		public void SecondViewAddsASilhouetteToTheSelectedPart()
+		{
+			Ui.Run(w =>
+			{
+				Ui.Square(w, 0, -50, -50, 100);
+				Ui.Square(w, 1, -50, -50, 100);
+				Part part = w.AllParts.Single();
+				Assert.Equal(2, part.silhouettes.Count);
+				Assert.Equal(Matrix4x4.SIDE_VIEW, part.silhouettes[1].projection);
+			});
+		}
+
+		[Fact]
+		public void PointerSelectsAndClears()
+		{
+			Ui.Run(w =>
+			{
+				Ui.Square(w, 0, -100, -50, 50);
+				w.toolRadioButtons[w.pointerTool].Checked = true;
+				Ui.Press(w.editors[0], 200, 200);
+				Assert.Empty(w.SelectedParts);
+				Ui.Square(w, 0, 50, -50, 50);
+				Assert.Equal(2, w.AllParts.Count);
+				w.toolRadioButtons[w.pointerTool].Checked = true;
+				Ui.Press(w.editors[0], -100, -30);
+				Assert.Equal(new[] { w.AllParts[0] }, w.SelectedParts);
+				Ui.Press(w.editors[0], 200, 200);
+				Assert.Empty(w.SelectedParts);
+			});
+		}
+
+		[Fact]
+		public void DraggingAHandleMovesItOnTheGrid()
+		{
+			Ui.Run(w =>
+			{
+				Ui.Square(w, 0, -50, -50, 100);
+				w.toolRadioButtons[w.pointerTool].Checked = true;
+				Ui.Drag(w.editors[0], 50, 50, 82, 77);
+				Spline spline = w.AllParts.Single().silhouettes.Single().spline;
+				Assert.Contains(spline.handles, h => h.position == new Vector2(80, 80));
+				Assert.DoesNotContain(spline.handles, h => h.position == new Vector2(50, 50));
+			});
+		}
+
+		[Fact]
+		public void RightClickInsertsAndDeletesHandles()
+		{
+			Ui.Run(w =>
+			{
+				Ui.Square(w, 0, -50, -50, 100);
+				w.toolRadioButtons[w.pointerTool].Checked = true;
+				Ui.Press(w.editors[0], 0, 50, true);
+				Spline spline = w.AllParts.Single().silhouettes.Single().spline;
+				Assert.Equal(5, spline.handles.Count);
+				Assert.Contains(spline.handles, h => h.position == new Vector2(0, 50));
+				Ui.Press(w.editors[0], 50, -50, true);
+				spline = w.AllParts.Single().silhouettes.Single().spline;
+				Assert.Equal(4, spline.handles.Count);
+				Assert.DoesNotContain(spline.handles, h => h.position == new Vector2(50, -50));
+			});
+		}
+
+		[Fact]
+		public void ChangeHandleTypeRoundsACorner()
+		{
+			Ui.Run(w =>
+			{
+				Ui.Square(w, 0, -50, -50, 100);
+				w.toolRadioButtons[w.changeHandleTypeTool].Checked = true;
+				Ui.Press(w.editors[0], 50, 50);
+				Spline spline = w.AllParts.Single().silhouettes.Single().spline;
+				Assert.Equal(Spline.SmoothingType.Smooth, spline.handles.Single(h => h.position == new Vector2(50, 50)).smoothingType);
+				Assert.True(spline.SmoothPolygon.vertices.Count > 4);
+				Ui.Press(w.editors[0], 50, 50);
+				spline = w.AllParts.Single().silhouettes.Single().spline;
+				Assert.Equal(Spline.SmoothingType.Sharp, spline.handles.Single(h => h.position == new Vector2(50, 50)).smoothingType);
+			});
+		}
+
+		[Fact]
+		public void ZoomAndPanTheViews()
+		{
+			Ui.Run(w =>
+			{
+				w.toolRadioButtons[w.zoomTool].Checked = true;
+				Ui.Press(w.editors[0], 40, 20);
+				Assert.Equal(Math.Sqrt(2), w.editors[1].input.Zoom, 6);
+				Assert.Equal(new Vector3(40, 20, 0), w.EditorsViewCenter);
+				Assert.Equal(new Vector2(40, 20), w.editors[0].input.ScreenCenter);
+				double zoom3D = w.zoom3D;
+				w.renderBoxInput.LmbState = true;
+				w.renderBoxInput.LmbState = false;
+				Assert.Equal(zoom3D * Math.Exp(0.5), w.zoom3D, 6);
+				w.toolRadioButtons[w.panViewTool].Checked = true;
+				Ui.Drag(w.editors[0], 0, 0, 10, 0);
+				Assert.Equal(30, w.EditorsViewCenter.X, 6);
+			});
+		}
+
+		[Fact]
+		public void SetSubtractionWithNothingSelectedFallsBackToThePointer()
+		{
+			Ui.Run(w =>
+			{
+				string titles = Ui.CloseDialogs(() => w.toolRadioButtons[w.setSubtractionTool].Checked = true);
+				Assert.Equal("Error;", titles);
+				Assert.Same(w.pointerTool, w.CurrentTool);
+				Assert.True(w.pointerRadioButton.Checked);
+			});
+		}
+
+		[Fact]
+		public void SetSubtractionTargetsTheClickedPart()
+		{
+			Ui.Run(w =>
+			{
+				Ui.Square(w, 0, -50, -50, 100);
+				w.toolRadioButtons[w.pointerTool].Checked = true;
+				Ui.Press(w.editors[0], 300, 300);
+				Ui.Square(w, 0, -20, -20, 40);
+				Part cube = w.AllParts[0], hole = w.AllParts[1];
+				w.toolRadioButtons[w.setSubtractionTool].Checked = true;
+				Ui.Press(w.editors[0], 50, 0);
+				Assert.Equal(Part.Type.Subtraction, hole.type);
+				Assert.Equal(cube.ID, hole.targetId);
+				Assert.Same(w.pointerTool, w.CurrentTool);
+			});
+		}
+
+		[Fact]
+		public void EditorButtonsDeleteAndSetView()
+		{
+			Ui.Run(w =>
+			{
+				Ui.Square(w, 0, -50, -50, 100);
+				Sil3DEditorPanel side = w.editors[1];
+				side.Controls.OfType<Button>().Single(c => c.Text == "Set view").PerformClick();
+				Assert.Equal(side.ProjectionMatrix.Transpose, w.sceneTransformation);
+				w.toolRadioButtons[w.pointerTool].Checked = true;
+				w.editors[0].Controls.OfType<Button>().Single(c => c.Text == "Delete silhouette").PerformClick();
+				Assert.Empty(w.AllParts);
+			});
+		}
+
+		[Fact]
+		public void MakeAllSmoothAndSharpChangeTheOutlines()
+		{
+			Ui.Run(w =>
+			{
+				Ui.Square(w, 0, -50, -50, 100);
+				Part part = w.AllParts.Single();
+				Ui.Menu(w, "Part", "Make all smooth");
+				Assert.False(part.AllSharp);
+				Ui.Menu(w, "Part", "Make all sharp");
+				Assert.True(part.AllSharp);
+				Ui.Menu(w, "Part", "Smoothing type", "fullSmoothing");
+				Assert.Equal(PartSmoothingType.fullSmoothing, part.SmoothingType);
+			});
+		}
+
+		[Fact]
+		public void SavedModelOpensAgain()
+		{
+			Ui.Run(w =>
+			{
+				Ui.Square(w, 0, -50, -50, 100);
+				Ui.Square(w, 1, -50, -50, 100);
+				w.toolRadioButtons[w.pointerTool].Checked = true;
+				Ui.Press(w.editors[0], 300, 300);
+				Ui.Square(w, 0, -20, -20, 40);
+				w.AllParts[1].type = Part.Type.Subtraction;
+				w.AllParts[1].targetId = w.AllParts[0].ID;
+				w.AllParts[0].silhouettes[0].spline.handles[2].smoothingType = Spline.SmoothingType.Smooth;
+				Ui.CloseDialogs(() => Ui.Menu(w, "Component", "Create component"));
+				string file = System.IO.Path.GetTempFileName();
+				w.Save(file);
+				w.Open(file);
+				Assert.Equal(2, w.Components.Count);
+				Assert.Same(w.Components[1], w.Components[0].componentReferences.Single().Component);
+				Part[] parts = w.AllParts.ToArray();
+				Assert.Equal(2, parts.Length);
+				Assert.Equal(2, parts[0].silhouettes.Count);
+				Assert.Same(parts[0], parts[0].silhouettes[0].part);
+				Assert.Equal(Matrix4x4.SIDE_VIEW, parts[0].silhouettes[1].projection);
+				Assert.Equal(new Vector2(50, 50), parts[0].silhouettes[0].spline.handles[2].position);
+				Assert.Equal(Spline.SmoothingType.Smooth, parts[0].silhouettes[0].spline.handles[2].smoothingType);
+				Assert.Equal(Part.Type.Subtraction, parts[1].type);
+				Assert.Equal(parts[0].ID, parts[1].targetId);
+			});
+		}
+	}
+}
