@@ -46,7 +46,7 @@ namespace Sil3D
 		public List<ComponentInstance> SelectedComponentInstances = new List<ComponentInstance>();
 		public List<Pair<ComponentInstance, Part>> hiddenParts = new List<Pair<ComponentInstance, Part>>();
 		public double zoom3D = 1;
-		public Matrix4x4 sceneTransformation = Matrix4x4.RotationMatrixX(-0.4) * Matrix4x4.RotationMatrixY(0.6);
+		public Matrix4x4 sceneTransformation = Matrix4x4.RotationMatrixX(0.4) * Matrix4x4.RotationMatrixY(0.6);
 		/// <summary>
 		/// The editor the mouse was last pressed in: copy and paste silhouette work on its view.
 		/// </summary>
@@ -499,7 +499,6 @@ namespace Sil3D
 			Gl.glEnable(Gl.GL_DEPTH_TEST);
 			Gl.glEnable(Gl.GL_NORMALIZE);
 			Gl.glEnable(Gl.GL_LIGHT0);
-			Gl.glLightModeli(Gl.GL_LIGHT_MODEL_TWO_SIDE, 1);
 			Gl.glLightfv(Gl.GL_LIGHT0, Gl.GL_POSITION, new float[] { 0.3f, 0.5f, 1, 0 });
 			Gl.glScaled(zoom3D, -zoom3D, -zoom3D);
 			sGl.glMultMatrix(sceneTransformation);
