@@ -328,6 +328,12 @@ namespace Sil3D.Tests
 				w.toolRadioButtons[w.pointerTool].Checked = true;
 				w.editors[0].Controls.OfType<Button>().Single(c => c.Text == "Delete silhouette").PerformClick();
 				Assert.Empty(w.AllParts);
+				string image = System.IO.Path.GetTempFileName();
+				new System.Drawing.Bitmap(30, 20).Save(image, System.Drawing.Imaging.ImageFormat.Png);
+				side.LoadGuideImage(image);
+				Assert.Equal(30, side.guideImage.Width);
+				side.LoadGuideImage("");
+				Assert.Null(side.guideImage);
 			});
 		}
 
@@ -376,6 +382,131 @@ namespace Sil3D.Tests
 				Assert.Equal(Part.Type.Subtraction, parts[1].type);
 				Assert.Equal(parts[0].ID, parts[1].targetId);
 			});
+		}
+
+		[Fact]
+		public void DraggingAnEdgeMovesTheWholeOutline()
+		{
+			Ui.Run(w =>
+			{
+				Ui.Square(w, 0, -50, -50, 100);
+				w.toolRadioButtons[w.pointerTool].Checked = true;
+				Ui.Drag(w.editors[0], 0, -50, 20, -30);
+				Spline spline = w.AllParts.Single().silhouettes.Single().spline;
+				Assert.Equal(new[] { new Vector2(-30, -30), new Vector2(70, -30), new Vector2(70, 70), new Vector2(-30, 70) }, spline.handles.Select(h => h.position));
+			});
+		}
+
+		[Fact]
+		public void TransformBoxCornerScalesTheOutline()
+		{
+			Ui.Run(w =>
+			{
+				Ui.Square(w, 0, -50, -50, 100);
+				w.toolRadioButtons[w.moveScaleTool].Checked = true;
+				Ui.Drag(w.editors[0], 50, 50, 150, 150);
+				BoundingBox2 box = w.AllParts.Single().silhouettes.Single().spline.SmoothPolygon.BoundingBox;
+				Assert.Equal(new Vector2(-50, -50), box.min);
+				Assert.Equal(new Vector2(150, 150), box.max);
+			});
+		}
+
+		[Fact]
+		public void ModelIsBuiltAndSmoothedUntilSettled()
+		{
+			Ui.Run(w =>
+			{
+				Ui.Square(w, 0, -50, -50, 100);
+				Ui.Square(w, 1, -50, -50, 100);
+				Part part = w.AllParts.Single();
+				Assert.Equal(6, part.part3D.vh.Facets.Count);
+				Vector3 corner = part.part3D.smoothedVh.Vertices.Select(v => v.pos).ArgMax(p => p.X + p.Y + p.Z);
+				Assert.Equal(new Vector3(50, 50, 50), corner);
+				Ui.Menu(w, "Part", "Smoothing type", "fullSmoothing");
+				DateTime end = DateTime.Now.AddSeconds(30);
+				while (part.Update() && DateTime.Now < end)
+					Application.DoEvents();
+				Assert.False(part.Update());
+				Assert.True(part.part3D.smoothedVh.Vertices.Max(v => v.pos.X + v.pos.Y + v.pos.Z) < 149);
+			});
+		}
+
+		[Fact]
+		public void CopyAndPaste()
+		{
+			Ui.Run(w =>
+			{
+				Assert.Equal("Error;", Ui.CloseDialogs(() => Ui.Menu(w, "Edit", "Copy silhouette")));
+				Ui.Square(w, 0, -50, -50, 100);
+				Part a = w.AllParts.Single();
+				Ui.Menu(w, "Edit", "Copy");
+				Ui.Menu(w, "Edit", "Paste");
+				Part b = w.AllParts[1];
+				Assert.NotEqual(a.ID, b.ID);
+				Assert.Equal(new[] { b }, w.SelectedParts);
+				Assert.NotSame(a.silhouettes[0].spline, b.silhouettes[0].spline);
+				w.SelectedParts.Clear();
+				w.SelectedParts.Add(a);
+				w.lastEditor = 0;
+				Ui.Menu(w, "Edit", "Copy silhouette");
+				w.SelectedParts.Clear();
+				w.SelectedParts.Add(b);
+				w.lastEditor = 1;
+				Ui.Menu(w, "Edit", "Paste silhouette");
+				Assert.Equal(2, b.silhouettes.Count);
+				Assert.Equal(Matrix4x4.SIDE_VIEW, b.silhouettes[1].projection);
+			});
+		}
+
+		[Fact]
+		public void ComponentsAreCreatedEnteredLeftHiddenAndShown()
+		{
+			Ui.Run(w =>
+			{
+				Ui.Square(w, 0, -50, -50, 100);
+				Ui.CloseDialogs(() => Ui.Menu(w, "Component", "Create component"));
+				Component component = w.Components[1];
+				Assert.Empty(w.Components[0].parts);
+				Assert.Single(component.parts);
+				Assert.Equal(component, w.SelectedComponentInstances.Single().Component);
+				w.toolRadioButtons[w.pointerTool].Checked = true;
+				w.editors[0].input.LastClickCount = 2;
+				Ui.Press(w.editors[0], 50, 0);
+				Assert.Same(component, w.EditingComponentInstance.Component);
+				Ui.Menu(w, "Component", "Leave component");
+				Assert.Same(w.worldInstance, w.EditingComponentInstance);
+				w.editors[0].input.LastClickCount = 1;
+				Ui.Press(w.editors[0], 50, 0);
+				Ui.Menu(w, "Part", "Hide selected");
+				Assert.Empty(w.GenerateSilhouettesInView(Matrix4x4.IDENTITY));
+				Ui.Menu(w, "Part", "Show all");
+				Assert.Single(w.GenerateSilhouettesInView(Matrix4x4.IDENTITY));
+			});
+		}
+
+		[Fact]
+		public void TutorialShowsItsPageAndLoadsTheCompletedStep()
+		{
+			string directory = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../002_Sil3D/src/Sil3D");
+			try
+			{
+				Ui.Run(w =>
+				{
+					Ui.Menu(w, "Help", "Tutorial");
+					TutorialDialog tutorial = Application.OpenForms.OfType<TutorialDialog>().Single();
+					Assert.Contains(tutorial.Controls.OfType<Label>(), l => l.Text == "1 / 1");
+					Assert.Contains("a box", tutorial.Controls.OfType<RichTextBox>().Single().Text);
+					tutorial.Controls.OfType<Button>().Single(b => b.Text == "Load completed step").PerformClick();
+					tutorial.Close();
+					Assert.Equal(2, w.AllParts.Single().silhouettes.Count);
+					Assert.Equal(6, w.AllParts.Single().part3D.vh.Facets.Count);
+				});
+			}
+			finally
+			{
+				Environment.CurrentDirectory = directory;
+			}
 		}
 	}
 }

@@ -58,6 +58,7 @@ namespace Sil3D
 					closestHandleSil.spline.UpdateHandleTypes();
 					closestHandleSil.spline.GeneratePolygon();
 					closestHandleSil.ReceiveSpline(closestHandleSil.spline);
+					Program.window.ConstructPart(closestHandleSil.partInstance.part);
 					Program.window.InvalidateAll();
 				}
 				else
@@ -77,6 +78,7 @@ namespace Sil3D
 					closestEdgeSil.spline.UpdateHandleTypes();
 					closestEdgeSil.spline.GeneratePolygon();
 					closestEdgeSil.ReceiveSpline(closestEdgeSil.spline);
+					Program.window.ConstructPart(closestEdgeSil.partInstance.part);
 					Program.window.InvalidateAll();
 				}
 
