@@ -77,7 +77,6 @@ namespace Sil3D
 			renderBox.BorderStyle = BorderStyle.FixedSingle;
 			renderBoxInput.Initialize(renderBox);
 			renderBox.Paint += renderBox_Paint;
-			renderBox.MouseWheel += (s, e) => { zoom3D *= Math.Exp(e.Delta > 0 ? 0.25 : -0.25); InvalidateRenderBox(); };
 			Controls.Add(renderBox);
 
 			messageTextBox.ReadOnly = true;
