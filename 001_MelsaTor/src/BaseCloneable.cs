@@ -44,6 +44,11 @@ namespace MelsaTor
                     if (u != null)
                     {
                         var list = (IList) cloneFields[n].GetValue(clone);
+                        if (ReferenceEquals(list, enumerable))
+                        {
+                            list = (IList) Activator.CreateInstance(list.GetType(), enumerable);
+                            cloneFields[n].SetValue(clone, list);
+                        }
                         foreach (var o in enumerable)
                         {
                             t = o.GetType().GetInterface("ICloneable", true);
@@ -61,8 +66,13 @@ namespace MelsaTor
                     else if (v != null)
                     {
                         var dict = (IDictionary) cloneFields[n].GetValue(clone);
+                        if (ReferenceEquals(dict, enumerable))
+                        {
+                            dict = (IDictionary) Activator.CreateInstance(dict.GetType(), enumerable);
+                            cloneFields[n].SetValue(clone, dict);
+                        }
                         e = 0;
-                        foreach (DictionaryEntry o in enumerable)
+                        foreach (DictionaryEntry o in (IDictionary) enumerable)
                         {
                             t = o.Value.GetType().GetInterface("ICloneable", true);
                             if (t != null)

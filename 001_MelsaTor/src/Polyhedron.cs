@@ -175,7 +175,8 @@ namespace MelsaTor
 			facets.Add(new List<Vector3>{TRF, TRB, TLB, TLF});
 			facets.Add(new List<Vector3>{BRB, BRF, BLF, BLB});
 			
-			AddFacet(facets, new List<bool>(){false, false, false, false, false, false});
+			foreach(List<Vector3> facet in facets)
+				AddFacet(new List<List<Vector3>>{facet}, new List<bool>(){false});
 		}//end BuildCube
 		
 		public void ApplyTransformation(Matrix4x4 M)
