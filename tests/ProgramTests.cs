@@ -508,5 +508,24 @@ namespace Sil3D.Tests
 				Environment.CurrentDirectory = directory;
 			}
 		}
+
+		[Fact]
+		public void HandlePointerSelectsAndDragsAHandleAndTheModelFollows()
+		{
+			Ui.Run(w =>
+			{
+				Ui.Square(w, 0, -50, -50, 100);
+				Ui.Square(w, 1, -50, -50, 100);
+				w.toolRadioButtons[w.handlePointerTool].Checked = true;
+				Ui.Press(w.editors[0], 200, 200);
+				Assert.Empty(w.SelectedParts);
+				Ui.Press(w.editors[0], 0, 48);
+				Part part = w.AllParts.Single();
+				Assert.Equal(new[] { part }, w.SelectedParts);
+				Ui.Drag(w.editors[0], 50, 50, 80, 80);
+				Assert.Contains(part.silhouettes.Single(s => s.projection == Matrix4x4.IDENTITY).spline.handles, h => h.position == new Vector2(80, 80));
+				Assert.Equal(50 + 30 * 100.0 / 130, part.part3D.vh.Vertices.Max(v => v.pos.X), 6);
+			});
+		}
 	}
 }

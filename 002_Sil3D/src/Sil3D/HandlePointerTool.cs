@@ -145,6 +145,7 @@ namespace Sil3D {
 
 						amountIHaveMovedThePolyline = toMove;
 
+                        Program.window.RebuildSelectedParts();
                         Program.window.InvalidateAll();
 						panel.Update();
 					}
@@ -159,6 +160,7 @@ namespace Sil3D {
 					si.spline.GeneratePolygon();
 					si.ReceiveSpline(si.spline);
 
+                    Program.window.RebuildSelectedParts();
                     Program.window.UpdateAll();
 				}
 			}
