@@ -91,21 +91,13 @@ namespace Sil3D.Tests
 		}
 
 		[Fact]
-		public void TimersAccumulateAndAreListed()
+		public void TimersAccumulate()
 		{
 			string name = "timer " + Guid.NewGuid();
 			Timing.StartTimer(name); Thread.Sleep(30); Timing.StopTimer(name);
 			Timing.StopTimer(name + "?"); // unknown: nothing happens
 			Timing.StartTimer(name); Thread.Sleep(30); Timing.StopTimer(name);
 			Assert.InRange(Timing.timers[name].ElapsedMilliseconds, 55, 9999);
-			OnUiThread(() =>
-			{
-				Timing.PresentTimers();
-				TimersWindow w = Application.OpenForms.OfType<TimersWindow>().Single();
-				ListViewItem item = w.list.Items.Cast<ListViewItem>().Single(i => i.Text == name);
-				Assert.Equal(Timing.timers[name].Elapsed.TotalMilliseconds.ToString("0.0"), item.SubItems[1].Text);
-				w.Close();
-			});
 		}
 	}
 }

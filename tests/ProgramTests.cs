@@ -160,7 +160,8 @@ namespace Sil3D.Tests
 				Timing.StopTimer("test timer");
 				Ui.Menu(w, "Help", "Timers");
 				TimersWindow timers = Application.OpenForms.OfType<TimersWindow>().Single();
-				Assert.Contains(timers.list.Items.Cast<ListViewItem>(), i => i.Text == "test timer");
+				ListViewItem item = timers.list.Items.Cast<ListViewItem>().Single(i => i.Text == "test timer");
+				Assert.Equal(Timing.timers["test timer"].Elapsed.TotalMilliseconds.ToString("0.0"), item.SubItems[1].Text);
 				timers.Close();
 			});
 		}
