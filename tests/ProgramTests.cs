@@ -94,6 +94,12 @@ namespace Sil3D.Tests
 			return titles;
 		}
 
+		public static void Key(MainWindow w, Keys key)
+		{
+			typeof(Form).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(w, new object[] { new KeyEventArgs(key) });
+			Application.DoEvents();
+		}
+
 		public static void Drag(Sil3DEditorPanel editor, double x0, double y0, double x1, double y1)
 		{
 			Move(editor, x0, y0);
@@ -124,10 +130,21 @@ namespace Sil3D.Tests
 		{
 			Ui.Run(w =>
 			{
-				Ui.Square(w, 0, -50, -50, 100);
+				w.toolRadioButtons[w.penTool].Checked = true;
+				Sil3DEditorPanel e = w.editors[0];
+				Ui.Press(e, -50, -50); Ui.Press(e, 50, -50); Ui.Press(e, 50, 50); Ui.Press(e, -50, 50); Ui.Press(e, -42, -50);
 				Part part = w.AllParts.Single();
 				Assert.Equal(4, part.silhouettes.Single().spline.handles.Count);
 				Assert.True(part.silhouettes.Single().spline.Closed);
+				Assert.Equal(6, part.part3D.vh.Facets.Count);
+				Polyhedron model = part.part3D.vh;
+				Ui.Press(w.editors[1], 0, 0); Ui.Press(w.editors[1], 30, 0); Ui.Press(w.editors[1], 30, 30); Ui.Move(w.editors[1], 0, 30);
+				Assert.NotEqual(model.Vertices.Select(v => v.pos), part.part3D.vh.Vertices.Select(v => v.pos));
+				Ui.Key(w, Keys.Escape);
+				Assert.Same(part, w.AllParts.Single());
+				Assert.Equal(model.Vertices.Select(v => v.pos), part.part3D.vh.Vertices.Select(v => v.pos));
+				Ui.Press(w.editors[2], 0, 0);
+				Assert.Equal(Matrix4x4.TOP_VIEW, w.penTool.currentlyBuildingSilhouette.projection);
 			});
 		}
 
@@ -139,6 +156,10 @@ namespace Sil3D.Tests
 				Assert.Equal(Part.transformations, w.editors.Select(e => e.ProjectionMatrix).ToArray());
 				Assert.True(w.editors.All(e => e.Visible && e.input.target == e));
 				Assert.True(w.renderBox.Visible);
+				int[] scissor = new int[4];
+				w.renderBox.MakeCurrent();
+				Tao.OpenGl.Gl.glGetIntegerv(Tao.OpenGl.Gl.GL_SCISSOR_BOX, scissor);
+				Assert.Equal(new[] { 0, 0, w.renderBox.ClientSize.Width, w.renderBox.ClientSize.Height }, scissor);
 				Assert.Equal(9, w.toolRadioButtons.Count);
 				Assert.True(w.pointerRadioButton.Checked);
 				Assert.Same(w.pointerTool, w.CurrentTool);
@@ -238,6 +259,11 @@ namespace Sil3D.Tests
 			Ui.Run(w =>
 			{
 				Ui.Square(w, 0, -50, -50, 100);
+				Part part = w.AllParts.Single();
+				w.toolRadioButtons[w.zoomTool].Checked = true;
+				Ui.Press(w.editors[0], 50, -50, true);
+				Assert.True(w.editors[0].input.Zoom < 1);
+				Assert.Equal(4, part.silhouettes.Single().spline.handles.Count);
 				w.toolRadioButtons[w.pointerTool].Checked = true;
 				Ui.Press(w.editors[0], 0, 50, true);
 				Spline spline = w.AllParts.Single().silhouettes.Single().spline;
@@ -247,6 +273,15 @@ namespace Sil3D.Tests
 				spline = w.AllParts.Single().silhouettes.Single().spline;
 				Assert.Equal(4, spline.handles.Count);
 				Assert.DoesNotContain(spline.handles, h => h.position == new Vector2(50, -50));
+				Assert.DoesNotContain(part.part3D.vh.Vertices, v => v.pos.X > 49 && v.pos.Y < -49);
+				w.toolRadioButtons[w.penTool].Checked = true;
+				Polyhedron model = part.part3D.vh;
+				Ui.Press(w.editors[0], -50, 0);
+				Assert.Equal(5, part.silhouettes.Single().spline.handles.Count);
+				Assert.NotSame(model, part.part3D.vh);
+				Ui.Press(w.editors[0], -50, -50);
+				Assert.Equal(4, part.silhouettes.Single().spline.handles.Count);
+				Assert.DoesNotContain(part.part3D.vh.Vertices, v => v.pos.X < -49 && v.pos.Y < -49);
 			});
 		}
 
@@ -261,9 +296,14 @@ namespace Sil3D.Tests
 				Spline spline = w.AllParts.Single().silhouettes.Single().spline;
 				Assert.Equal(Spline.SmoothingType.Smooth, spline.handles.Single(h => h.position == new Vector2(50, 50)).smoothingType);
 				Assert.True(spline.SmoothPolygon.vertices.Count > 4);
+				Assert.True(w.AllParts.Single().part3D.vh.Vertices.Count > 8);
 				Ui.Press(w.editors[0], 50, 50);
 				spline = w.AllParts.Single().silhouettes.Single().spline;
 				Assert.Equal(Spline.SmoothingType.Sharp, spline.handles.Single(h => h.position == new Vector2(50, 50)).smoothingType);
+				Assert.Equal(8, w.AllParts.Single().part3D.vh.Vertices.Count);
+				Ui.Press(w.editors[0], 0, -50);
+				Assert.True(w.AllParts.Single().part3D.vh.Vertices.Count > 8);
+				Ui.Press(w.editors[2], 0, 0);
 			});
 		}
 
@@ -308,12 +348,34 @@ namespace Sil3D.Tests
 				w.toolRadioButtons[w.pointerTool].Checked = true;
 				Ui.Press(w.editors[0], 300, 300);
 				Ui.Square(w, 0, -20, -20, 40);
-				Part cube = w.AllParts[0], hole = w.AllParts[1];
+				w.toolRadioButtons[w.pointerTool].Checked = true;
+				Ui.Press(w.editors[0], 300, 300);
+				Ui.Square(w, 0, 30, -50, 40);
+				Part cube = w.AllParts[0], hole = w.AllParts[1], notch = w.AllParts[2];
+				w.toolRadioButtons[w.pointerTool].Checked = true;
+				Ui.Press(w.editors[0], 300, 300);
+				Ui.Press(w.editors[0], -20, 0);
 				w.toolRadioButtons[w.setSubtractionTool].Checked = true;
 				Ui.Press(w.editors[0], 50, 0);
 				Assert.Equal(Part.Type.Subtraction, hole.type);
 				Assert.Equal(cube.ID, hole.targetId);
 				Assert.Same(w.pointerTool, w.CurrentTool);
+				Assert.Null(hole.part3D.vh);
+				int withHole = cube.part3D.vh.Facets.Count;
+				Assert.True(withHole > 6);
+				Ui.Press(w.editors[0], 300, 300);
+				Ui.Press(w.editors[0], 70, -30);
+				Assert.Equal(new[] { notch }, w.SelectedParts);
+				w.toolRadioButtons[w.setSubtractionTool].Checked = true;
+				Ui.Move(w.editors[0], 20, 0);
+				Assert.Equal("Error;", Ui.CloseDialogs(() => w.editors[0].input.LmbState = true));
+				Ui.Press(w.editors[0], 50, 0);
+				Assert.Equal(Part.Type.Subtraction, notch.type);
+				Assert.NotEqual(withHole, cube.part3D.vh.Facets.Count);
+				w.toolRadioButtons[w.setSubtractionTool].Checked = true;
+				Ui.Press(w.editors[0], 300, 300);
+				Assert.Equal(Part.Type.Root, notch.type);
+				Assert.Equal(withHole, cube.part3D.vh.Facets.Count);
 			});
 		}
 
@@ -453,7 +515,9 @@ namespace Sil3D.Tests
 				w.SelectedParts.Clear();
 				w.SelectedParts.Add(b);
 				w.lastEditor = 1;
+				Polyhedron model = b.part3D.vh;
 				Ui.Menu(w, "Edit", "Paste silhouette");
+				Assert.NotSame(model, b.part3D.vh);
 				Assert.Equal(2, b.silhouettes.Count);
 				Assert.Equal(Matrix4x4.SIDE_VIEW, b.silhouettes[1].projection);
 			});
@@ -482,6 +546,17 @@ namespace Sil3D.Tests
 				Assert.Empty(w.GenerateSilhouettesInView(Matrix4x4.IDENTITY));
 				Ui.Menu(w, "Part", "Show all");
 				Assert.Single(w.GenerateSilhouettesInView(Matrix4x4.IDENTITY));
+				Ui.Press(w.editors[0], 50, 0);
+				Ui.Menu(w, "Edit", "Copy");
+				Ui.Menu(w, "Edit", "Paste");
+				Ui.Press(w.editors[0], 300, 300);
+				Ui.Press(w.editors[0], 50, 0);
+				w.editors[0].input.LastClickCount = 2;
+				Ui.Press(w.editors[0], 50, 0);
+				w.editors[0].input.LastClickCount = 1;
+				Ui.Press(w.editors[0], 50, 0);
+				Ui.CloseDialogs(() => Ui.Menu(w, "Component", "Create component"));
+				Assert.Single(w.SelectedComponentInstances);
 			});
 		}
 

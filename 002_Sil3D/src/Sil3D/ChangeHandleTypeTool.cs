@@ -26,6 +26,8 @@ namespace Sil3D
 				//First find the closest handle
 				var handles = from s in silhouettes where s.selected && s.editable from h in s.spline.handles select h;
 				Spline.Handle closestHandle = handles.ArgMin(h => h.position.DistanceSq(input.MouseWorldPos));
+				if (closestHandle == null)
+					return;
 				double twiceClosestHandleDistance = closestHandle.position.Distance(input.MouseWorldPos);
 
 				SilhouetteInstance closestHandleSil = silhouettes.First(s => s.spline.handles.Contains(closestHandle));

@@ -113,6 +113,7 @@ namespace Sil3D
 				tool.Initialize(editors[0].input, editors[1].input, editors[2].input);
 			}
 			zoomTool.AddInputHandler(renderBoxInput);
+			LayoutViews(); // the GL context takes the 3D view's size when it is made
 			renderBox.InitializeContexts();
 			pointerRadioButton.Checked = true;
 			CurrentTool = pointerTool;
@@ -380,7 +381,7 @@ namespace Sil3D
 			Components.Add(component);
 			SelectedParts.Clear();
 			SelectedComponentInstances.Clear();
-			SelectedComponentInstances.AddRange(worldInstance.GenerateComponentInstances().Where(c => c.componentReference == reference));
+			SelectedComponentInstances.AddRange(worldInstance.GenerateComponentInstances().Where(c => c.componentReference == reference && c.HasAncestor(EditingComponentInstance)));
 			foreach (Part part in component.parts)
 				ConstructPart(part);
 			UpdateSelectedParts();

@@ -48,6 +48,8 @@ namespace Sil3D
 			{
 				currentlyBuildingSilhouette.spline = null;
 				currentlyBuildingSilhouette.part.ReceiveSilhouette(currentlyBuildingSilhouette);
+				Program.window.ConstructPart(currentlyBuildingSilhouette.part);
+				currentlyBuildingSilhouette = null;
 				Program.window.InvalidateAll();
 			}
 		}
@@ -83,6 +85,7 @@ namespace Sil3D
 						currentlyBuildingSilhouette.spline.Closed = true;
 						currentlyBuildingSilhouette.spline.GeneratePolygon();
 						currentlyBuildingSilhouette.part.ReceiveSilhouette(currentlyBuildingSilhouette);
+						Program.window.ConstructPart(currentlyBuildingSilhouette.part);
 						Program.window.InvalidateAll();
 						currentlyBuildingSilhouette = null;
 					}
@@ -102,6 +105,7 @@ namespace Sil3D
 								sil.spline.GeneratePolygon();
 								sil.ReceiveSpline(sil.spline);
 							}
+							Program.window.ConstructPart(sil.partInstance.part);
 							Program.window.InvalidateAll();
 							return;
 						}
@@ -119,7 +123,7 @@ namespace Sil3D
 							h2.segmentToNextHandleSmoothingType = Spline.SmoothingType.Sharp;
 							sil.spline.GeneratePolygon();
 							sil.ReceiveSpline(sil.spline);
-							
+							Program.window.ConstructPart(sil.partInstance.part);
 							Program.window.InvalidateAll();
 							return;
 							

@@ -91,6 +91,8 @@ namespace Sil3D
 
 		public override void RmbDown(InputHandler input)
 		{
+			if (!this.Enabled)
+				return;
 			var editor = (Sil3DEditorPanel)input.target;
 
 			var localSilhouettes = Program.window.GenerateSilhouettesInView(editor.ProjectionMatrix);

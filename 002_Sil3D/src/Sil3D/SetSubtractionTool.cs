@@ -43,7 +43,7 @@ namespace Sil3D
 				{ //we found a silhouette close enough!
 
 					if (closestSilhouette.partInstance.part.type != Part.Type.Root) //ensures that a subtraction part can't be subtracted from
-					{ System.Windows.Forms.MessageBox.Show("You cannot make a part a subtraction from a subtraction part (for simplicity's sake).", "Error"); return; }
+					{ input.LmbState = false; System.Windows.Forms.MessageBox.Show("You cannot make a part a subtraction from a subtraction part (for simplicity's sake).", "Error"); return; }
 
 					//do this to all selected parts!
 					foreach (Part part in Program.window.SelectedParts)
@@ -65,7 +65,7 @@ namespace Sil3D
 					foreach (Part part in Program.window.SelectedParts)
 					{
 						if (part.type != Part.Type.Root)
-						{ part.type = Part.Type.Root; anySubtractions = true; }
+						{ part.type = Part.Type.Root; anySubtractions = true; Program.window.AllParts.Where(p => p.ID == part.targetId).ToList().ForEach(Program.window.ConstructPart); }
 						if (anySubtractions) { Program.window.CurrentTool = Program.window.pointerTool; Program.window.pointerRadioButton.Checked = true; }
 					}
 					Program.window.RebuildSelectedParts();

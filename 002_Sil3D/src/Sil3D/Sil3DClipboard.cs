@@ -124,6 +124,7 @@ namespace Sil3D
                     silhouette.part = part;
                     silhouette.part.ReceiveSilhouette(silhouette);
                 }
+                Program.window.ConstructPart(part);
                 Program.window.InvalidateAll();
             }
             else
