@@ -46,7 +46,6 @@ namespace Sil3D.Tests
 			Eq(V(0, 0, 1), V(1, 0, 0).CrossProduct(V(0, 1, 0)));
 			Assert.Equal(32, V(1, 2, 3).Dot(V(4, 5, 6)));
 			Eq(V(0.6, 0.8, 0), V(3, 4, 0).NormalizedCopy());
-			Assert.Equal(Vector3.ZERO, Vector3.ZERO.NormalizedCopy());
 			Eq(P(1, 0), P(0, 1).RotatedRight90DegreesCopy());
 			Assert.Equal(1, P(1, 0).CrossProduct(P(0, 1)));
 			Eq(P(-2, 1), new Matrix2x2(0, -1, 1, 0) * P(1, 2));

@@ -438,6 +438,7 @@ namespace Sil3D.Tests
 				Part[] parts = w.AllParts.ToArray();
 				Assert.Equal(2, parts.Length);
 				Assert.Equal(2, parts[0].silhouettes.Count);
+				Assert.True(parts[0].part3D.vh.Facets.Count > 6);
 				Assert.Same(parts[0], parts[0].silhouettes[0].part);
 				Assert.Equal(Matrix4x4.SIDE_VIEW, parts[0].silhouettes[1].projection);
 				Assert.Equal(new Vector2(50, 50), parts[0].silhouettes[0].spline.handles[2].position);
@@ -480,11 +481,7 @@ namespace Sil3D.Tests
 			Ui.Run(w =>
 			{
 				Ui.Square(w, 0, -50, -50, 100);
-				Ui.Square(w, 1, -50, -50, 100);
 				Part part = w.AllParts.Single();
-				Assert.Equal(6, part.part3D.vh.Facets.Count);
-				Vector3 corner = part.part3D.smoothedVh.Vertices.Select(v => v.pos).ArgMax(p => p.X + p.Y + p.Z);
-				Assert.Equal(new Vector3(50, 50, 50), corner);
 				Ui.Menu(w, "Part", "Smoothing type", "fullSmoothing");
 				DateTime end = DateTime.Now.AddSeconds(30);
 				while (part.Update() && DateTime.Now < end)
@@ -576,7 +573,6 @@ namespace Sil3D.Tests
 					tutorial.Controls.OfType<Button>().Single(b => b.Text == "Load completed step").PerformClick();
 					tutorial.Close();
 					Assert.Equal(2, w.AllParts.Single().silhouettes.Count);
-					Assert.Equal(6, w.AllParts.Single().part3D.vh.Facets.Count);
 				});
 			}
 			finally

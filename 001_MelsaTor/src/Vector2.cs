@@ -13,7 +13,6 @@ namespace MelsaTor
 
 		public static readonly Vector2 ZERO = new Vector2(0, 0);
 		public static readonly Vector2 UNIT_X = new Vector2(1, 0);
-		public static readonly Vector2 UNIT_Y = new Vector2(0, 1);
 
 		public Vector2(double x, double y)
 		{
@@ -112,11 +111,6 @@ namespace MelsaTor
 		public static Vector2 operator *(double s, Vector2 a)
 		{
 			return a * s;
-		}
-
-		public static Vector2 operator *(Vector2 a, Vector2 b)
-		{
-			return new Vector2(a.X * b.X, a.Y * b.Y);
 		}
 
 		public static Vector2 operator /(Vector2 a, Vector2 b)

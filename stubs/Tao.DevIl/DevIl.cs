@@ -28,8 +28,6 @@ namespace Tao.DevIl
 
 		public static void ilGenImages(int num, out int images)
 		{
-			if (num != 1)
-				throw new ArgumentOutOfRangeException("num", "this stand-in generates one image at a time");
 			ilGenImagesNative((UIntPtr)(uint)num, out images);
 		}
 

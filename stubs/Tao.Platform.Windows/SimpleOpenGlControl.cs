@@ -3,8 +3,7 @@
 // Mono's X11 Windows Forms; this one makes a GLX context on the control's own X window instead:
 // the X Display is Mono's System.Windows.Forms.XplatUIX11.DisplayHandle (internal, reached by
 // reflection), the drawable is the control's Handle (the X window id under Mono/X11), and the
-// GLX calls are Tao.Platform.X11's Glx (Debian's binding of libGL.so.1), except
-// glXGetConfig, bound here directly.
+// GLX calls are Tao.Platform.X11's Glx (Debian's binding of libGL.so.1).
 using System;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -34,19 +33,11 @@ namespace Tao.Platform.Windows
 				return;
 			IntPtr window = Handle; // creates the X window if it is not there yet
 			display = MonoDisplay();
-			int screen = MonoScreen();
-
-			IntPtr visualInfo = ChooseVisual(display, screen, window);
-			try
-			{
-				context = Glx.glXCreateContext(display, visualInfo, IntPtr.Zero, true);
-			}
-			finally
-			{
-				XFree(visualInfo);
-			}
-			if (context == IntPtr.Zero)
-				throw new InvalidOperationException("glXCreateContext failed");
+			// GLX binds a context only to a window of the visual it was made for, so the context is
+			// made for the visual Windows Forms gave the window.
+			IntPtr visualInfo = VisualInfoOf(display, WindowVisualId(display, window));
+			context = Glx.glXCreateContext(display, visualInfo, IntPtr.Zero, true);
+			XFree(visualInfo);
 			MakeCurrent();
 		}
 
@@ -64,10 +55,7 @@ namespace Tao.Platform.Windows
 		/// <summary>Makes this control's context current on its window.</summary>
 		public void MakeCurrent()
 		{
-			if (context == IntPtr.Zero)
-				throw new InvalidOperationException("InitializeContexts has not been called");
-			if (!Glx.glXMakeCurrent(display, Handle, context))
-				throw new InvalidOperationException("glXMakeCurrent failed");
+			Glx.glXMakeCurrent(display, Handle, context);
 		}
 
 		/// <summary>Shows the back buffer.</summary>
@@ -113,27 +101,10 @@ namespace Tao.Platform.Windows
 
 		// ---- X11 / GLX plumbing ----
 
-		static Type XplatUIX11Type()
-		{
-			Type t = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11");
-			if (t == null)
-				throw new PlatformNotSupportedException("SimpleOpenGlControl needs Mono's X11 Windows Forms");
-			return t;
-		}
-
 		static IntPtr MonoDisplay()
 		{
-			FieldInfo f = XplatUIX11Type().GetField("DisplayHandle", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
-			IntPtr d = f == null ? IntPtr.Zero : (IntPtr)f.GetValue(null);
-			if (d == IntPtr.Zero)
-				throw new PlatformNotSupportedException("Mono's X11 Windows Forms has no open X display");
-			return d;
-		}
-
-		static int MonoScreen()
-		{
-			FieldInfo f = XplatUIX11Type().GetField("ScreenNo", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
-			return f == null ? 0 : (int)f.GetValue(null);
+			Type x11 = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11");
+			return (IntPtr)x11.GetField("DisplayHandle", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(null);
 		}
 
 		// XVisualInfo (64-bit Xlib): Visual* visual; VisualID visualid; int screen; int depth; int class; ...
@@ -143,55 +114,6 @@ namespace Tao.Platform.Windows
 		const int XWindowAttributesVisualOffset = 24;
 		const int XWindowAttributesSize = 256; // larger than the struct (136 bytes)
 		const long VisualIDMask = 0x1;
-
-		// An RGBA, double-buffered visual with a 24-bit depth buffer. The window was made by
-		// Windows Forms with its own visual, and GLX only binds a context to a window of the same
-		// visual, so the window's visual is taken when it has those properties; otherwise what
-		// glXChooseVisual gives.
-		static IntPtr ChooseVisual(IntPtr display, int screen, IntPtr window)
-		{
-			int[] attributes = {
-				Glx.GLX_RGBA,
-				Glx.GLX_DOUBLEBUFFER,
-				Glx.GLX_RED_SIZE, 8, Glx.GLX_GREEN_SIZE, 8, Glx.GLX_BLUE_SIZE, 8,
-				Glx.GLX_DEPTH_SIZE, 24,
-				0 };
-			IntPtr chosen = Glx.glXChooseVisual(display, screen, attributes);
-
-			IntPtr windowVisualId = WindowVisualId(display, window);
-			if (windowVisualId != IntPtr.Zero &&
-			    (chosen == IntPtr.Zero || Marshal.ReadIntPtr(chosen, XVisualInfoVisualIdOffset) != windowVisualId))
-			{
-				IntPtr own = VisualInfoOf(display, windowVisualId);
-				if (own != IntPtr.Zero && Suits(display, own))
-				{
-					if (chosen != IntPtr.Zero)
-						XFree(chosen);
-					return own;
-				}
-				if (own != IntPtr.Zero)
-					XFree(own);
-			}
-			if (chosen == IntPtr.Zero)
-				throw new InvalidOperationException("glXChooseVisual found no RGBA double-buffered visual with a 24-bit depth buffer");
-			return chosen;
-		}
-
-		static bool Suits(IntPtr display, IntPtr visualInfo)
-		{
-			return Config(display, visualInfo, Glx.GLX_USE_GL) != 0
-				&& Config(display, visualInfo, Glx.GLX_RGBA) != 0
-				&& Config(display, visualInfo, Glx.GLX_DOUBLEBUFFER) != 0
-				&& Config(display, visualInfo, Glx.GLX_DEPTH_SIZE) >= 24;
-		}
-
-		static int Config(IntPtr display, IntPtr visualInfo, int attribute)
-		{
-			int value;
-			if (glXGetConfig(display, visualInfo, attribute, out value) != 0)
-				return 0;
-			return value;
-		}
 
 		static IntPtr WindowVisualId(IntPtr display, IntPtr window)
 		{
@@ -226,10 +148,6 @@ namespace Tao.Platform.Windows
 				Marshal.FreeHGlobal(template);
 			}
 		}
-
-		// Tao.Platform.X11's glXGetConfig(IntPtr, IntPtr, int, int[]) returns garbage under Mono.
-		[DllImport("libGL.so.1")]
-		static extern int glXGetConfig(IntPtr display, IntPtr visualInfo, int attribute, out int value);
 
 		[DllImport("libX11.so.6")]
 		static extern int XGetWindowAttributes(IntPtr display, IntPtr window, IntPtr attributes);

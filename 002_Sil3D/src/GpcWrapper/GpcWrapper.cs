@@ -1,5 +1,5 @@
 /*
- * Plain 2D vertex and triangle-strip holders; vertices print as (X,Y).
+ * The native polygon clipper's functions, and the plain 2D vertex and vertex-list holders; vertices print as (X,Y).
  */
 using System.Runtime.InteropServices;
 

@@ -465,7 +465,7 @@ public class Sil3DEditorPanel : UserControl
 		RenderGuidelines(e.Graphics);
 
 		// Selected outlines are drawn in blue, 2 px for hints and 3 px otherwise. Editable ones
-		// also get handles: squares for PLAIN, circles otherwise, white under the pointer tool and
+		// also get handles: squares for Sharp, circles otherwise, white under the pointer tool and
 		// blue under any other tool.
 		foreach(var silhouette in silhouettes) {
 			if(silhouette.selected && silhouette.spline.SmoothPolygon != null) {
@@ -571,7 +571,7 @@ public class Sil3DEditorPanel : UserControl
 						var midEdgeIndex = numEdges / 2;
 						var midEdgePoint = handle.associatedSmoothedEdges[midEdgeIndex].LineSegment2.Center;
 						Pen pen = new Pen(Color.CornflowerBlue, 1);
-						// A square marks a PLAIN segment and a circle a ROUNDED one; other types
+						// A square marks a Sharp segment and a circle a Smooth one; other types
 						// get no marker.
 						if(handle.segmentToNextHandleSmoothingType == Spline.SmoothingType.Sharp) {
 							var screenPos = SilhouetteSpaceToScreenSpace(midEdgePoint) - new Vector2(HANDLE_SIZE/2, HANDLE_SIZE/2);
