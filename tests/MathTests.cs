@@ -77,6 +77,9 @@ namespace Sil3D.Tests
 			Assert.True(new Orientation(Matrix4x4.TranslationMatrix(V(7, 8, 9)) * Matrix4x4.ScaleMatrix(3)) == Orientation.IDENTITY);
 			// built as Z·X·Y, X negated
 			Assert.True(new Orientation(0.3, 0.4, 0.5) == new Orientation(Matrix4x4.RotationMatrixZ(0.5) * Matrix4x4.RotationMatrixX(-0.3) * Matrix4x4.RotationMatrixY(0.4)));
+			// RotationAngles gives the angles back, single axes and combined
+			foreach (Vector3 a in new[] { V(0, 0, 0.5), V(-0.5, 0, 0), V(0, 2, 0), V(0.3, 0.4, 0.5), V(-1.2, -2.5, 3), V(1, 3, -2) })
+				Eq(a, new Orientation(a.X, a.Y, a.Z).RotationAngles);
 		}
 
 		[Fact]

@@ -53,13 +53,14 @@ namespace MelsaTor
 				angles.Z = 0;
 			else
 			{
-				angles.Z = Angle.SignedDifference(new Angle(new Vector2(0,1)), new Angle(v.Vector2.NormalizedCopy()));
+				angles.Z = Angle.SignedDifference(new Angle(v.Vector2.NormalizedCopy()), new Angle(new Vector2(0,1)));
 				mat = Matrix4x4.RotationMatrixZ(-angles.Z) * mat;
 			}
 
 			v = mat * new Vector3(0,1,0);
 			// With Z removed, the Y axis image is read in the (Z, Y) plane to get the X angle,
-			// which is then removed the same way.
+			// which is then removed the same way. This reads the negated X the constructor
+			// rotated by, so its sign is flipped back below.
 			if(new Vector2(v.Z, v.Y) == Vector2.ZERO)
 				angles.X = 0;
 			else
@@ -73,7 +74,7 @@ namespace MelsaTor
 			v = mat * new Vector3(0,1,0);
 			Vector3 z = mat * new Vector3(0,0,1);
 			// Only the Y rotation should remain, so the mapped X axis in the (X, Z) plane gives
-			// it; its sign is flipped here and flipped back below.
+			// it; the difference is taken from (1,0), so its sign is flipped here.
 			angles.Y = -Angle.SignedDifference(new Angle(new Vector2(1,0)), new Angle(new Vector2(x.X, x.Z)));
 			mat = Matrix4x4.RotationMatrixY(-angles.Y) * mat;
 			
@@ -99,7 +100,7 @@ namespace MelsaTor
 			if(Math.Abs(angles.X - Math.PI*2) < 0.01)
 				angles.X = 0;
 
-			angles.Y = -angles.Y;
+			angles.X = -angles.X;
 			if(Math.Abs(angles.Y - -Math.PI) < 0.01)
 				angles.Y = Math.PI;
 			
