@@ -37,6 +37,9 @@ namespace Sil3D.Tests
 			var mine = new HashSet<object>(clone.Vertices.Concat<object>(clone.Facets));
 			Assert.All(clone.Facets.SelectMany(f => f.Vertices.Concat(f.tesselatedTriangles.SelectMany(t => t.Vertices))), v => Assert.Contains(v, mine));
 			Assert.All(clone.Edges, e => Assert.Subset(mine, new HashSet<object>(e.parentFacets.Concat<object>(new[] { e.a, e.b }))));
+			Polyhedron holed = new Polyhedron(); // a facet with a hole clones with its hole
+			holed.AddFacet(new List<List<Vector3>> { new List<Vector3> { V(0, 0, 0), V(9, 0, 0), V(9, 9, 0) }, new List<Vector3> { V(5, 2, 0), V(7, 2, 0), V(7, 4, 0) } }, new List<bool> { false, true });
+			Assert.Equal(new[] { false, true }, new Polyhedron(holed).Facets[0].contours.Select(c => c.isHole));
 		}
 
 		[Fact]

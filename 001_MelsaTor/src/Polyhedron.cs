@@ -445,6 +445,7 @@ namespace MelsaTor
 				foreach(Contour3 contour in original.contours)
 				{
 					Contour3 ne = re.CreateContour();
+					ne.isHole = contour.isHole;
 					foreach(Vertex v in contour.Vertices)
 						ne.Vertices.Add(Vertices[v.touchInt]);
 				}
