@@ -615,7 +615,7 @@ namespace Sil3D
 
             while (trimmed) {
                 trimmed = false;
-                foreach (Point p in g.points) {
+                foreach (Point p in g.points.ToList()) {
                     if (p.edges.Count == 1) {
                         g.RemoveEdge(p.edges[0]);
                         g.RemovePoint(p);
