@@ -1,7 +1,11 @@
+using System;
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using MelsaTor;
 using Sil3D;
+using Tao.OpenGl;
+using Tao.Platform.Windows;
 using Xunit;
 
 namespace Sil3D.Tests
@@ -53,6 +57,42 @@ namespace Sil3D.Tests
 			silhouette.Reverse();
 			Assert.Equal(new Vector2(0, 0), silhouette.segments[0].a);
 			Assert.Equal(new Vector2(0, 100), silhouette.segments[0].b);
+		}
+
+		[Fact]
+		public void StrokeFillsTheLoopItCloses()
+		{
+			Ui.Run(w =>
+			{
+				using (Form f = new Form { Width = 200, Height = 200 })
+				{
+					SimpleOpenGlControl gl = new SimpleOpenGlControl { Dock = DockStyle.Fill };
+					f.Controls.Add(gl);
+					f.Show();
+					gl.InitializeContexts();
+					Gl.glViewport(0, 0, 100, 100);
+					Gl.glMatrixMode(Gl.GL_PROJECTION);
+					Gl.glLoadIdentity();
+					Gl.glOrtho(0, 100, 0, 100, -1, 1);
+					Gl.glClear(Gl.GL_COLOR_BUFFER_BIT);
+					// a lasso: the tail crosses the start near (20, 20), closing the square 20..80
+					Stroke lasso = new Stroke { fillColor = Color.Red };
+					foreach (Vector2 p in new[] { new Vector2(20, 10), new Vector2(20, 80), new Vector2(80, 80), new Vector2(80, 20), new Vector2(21, 20), new Vector2(10, 20) })
+						lasso.AddPoint(new Vector3(p, 0));
+					lasso.Render();
+					byte[] px = new byte[3];
+					Func<int, int, Color> at = (x, y) => { Gl.glReadPixels(x, y, 1, 1, Gl.GL_RGB, Gl.GL_UNSIGNED_BYTE, px); return Color.FromArgb(px[0], px[1], px[2]); };
+					Assert.Equal(Color.FromArgb(255, 0, 0), at(50, 50));
+					Assert.Equal(Color.FromArgb(0, 0, 0), at(90, 50));
+					Assert.Equal(Color.FromArgb(0, 0, 0), at(50, 10));
+					// a figure eight has no single loop
+					Stroke eight = new Stroke { fillColor = Color.Red };
+					foreach (Vector2 p in new[] { new Vector2(10, 10), new Vector2(90, 90), new Vector2(90, 10), new Vector2(10, 90) })
+						eight.AddPoint(new Vector3(p, 0));
+					eight.Render();
+					Assert.Equal("Flood-filling error", Logging.log.messages.Last());
+				}
+			});
 		}
 	}
 }

@@ -4,6 +4,7 @@ using MelsaTor;
 using Tao.OpenGl;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 
 namespace Sil3D
 {
@@ -820,6 +821,26 @@ namespace Sil3D
         }
 
         private void FloodFill() {
+            Stroke loop = FindLoop();
+            if (loop == null) {
+                return;
+            }
+
+            // the tessellator hands each vertex's data back to Vertex until gluTessEndPolygon,
+            // so the coordinates stay pinned until then
+            double[] coords = loop.points.SelectMany(p => new double[] { p.X, p.Y, p.Z }).ToArray();
+            GCHandle pinned = GCHandle.Alloc(coords, GCHandleType.Pinned);
+            abortTessellation = false;
+            sGl.glColor(fillColor);
+            Glu.gluTessBeginPolygon(tess, IntPtr.Zero);
+            Glu.gluTessBeginContour(tess);
+            for (int i = 0; i < loop.NumPoints && !abortTessellation; i++) {
+                Vector3 p = loop.points[i];
+                Glu.gluTessVertex(tess, new double[] { p.X, p.Y, p.Z }, Marshal.UnsafeAddrOfPinnedArrayElement(coords, 3 * i));
+            }
+            Glu.gluTessEndContour(tess);
+            Glu.gluTessEndPolygon(tess);
+            pinned.Free();
         }
 
     }
