@@ -76,15 +76,35 @@ namespace Sil3D.Tests
 					Gl.glOrtho(0, 100, 0, 100, -1, 1);
 					Gl.glClear(Gl.GL_COLOR_BUFFER_BIT);
 					// a lasso: the tail crosses the start near (20, 20), closing the square 20..80
-					Stroke lasso = new Stroke { fillColor = Color.Red };
-					foreach (Vector2 p in new[] { new Vector2(20, 10), new Vector2(20, 80), new Vector2(80, 80), new Vector2(80, 20), new Vector2(21, 20), new Vector2(10, 20) })
-						lasso.AddPoint(new Vector3(p, 0));
-					lasso.Render();
+					Func<Stroke, Stroke> lasso = stroke =>
+					{
+						foreach (Vector2 p in new[] { new Vector2(20, 10), new Vector2(20, 80), new Vector2(80, 80), new Vector2(80, 20), new Vector2(21, 20), new Vector2(10, 20) })
+							stroke.AddPoint(new Vector3(p, 0));
+						return stroke;
+					};
+					lasso(new Stroke { fillColor = Color.Green }).Render();
 					byte[] px = new byte[3];
 					Func<int, int, Color> at = (x, y) => { Gl.glReadPixels(x, y, 1, 1, Gl.GL_RGB, Gl.GL_UNSIGNED_BYTE, px); return Color.FromArgb(px[0], px[1], px[2]); };
-					Assert.Equal(Color.FromArgb(255, 0, 0), at(50, 50));
+					Assert.Equal(Color.FromArgb(0, 128, 0), at(50, 50));
 					Assert.Equal(Color.FromArgb(0, 0, 0), at(90, 50));
 					Assert.Equal(Color.FromArgb(0, 0, 0), at(50, 10));
+					// the line takes the stroke's colour; with no fill colour nothing is filled or logged
+					int logged = Logging.log.messages.Count;
+					Stroke line = new Stroke { color = Color.Red };
+					line.AddPoint(new Vector3(10.5, 95.5, 0));
+					line.AddPoint(new Vector3(90.5, 95.5, 0));
+					line.Render();
+					Assert.Equal(Color.FromArgb(255, 0, 0), at(50, 95));
+					Gl.glClear(Gl.GL_COLOR_BUFFER_BIT);
+					lasso(new Stroke()).Render();
+					Assert.Equal(Color.FromArgb(0, 0, 0), at(50, 50));
+					Assert.Equal(logged, Logging.log.messages.Count);
+					// a closed stroke is its own loop
+					Stroke square = new Stroke { fillColor = Color.Red, Closed = true };
+					foreach (Vector2 p in new[] { new Vector2(30, 30), new Vector2(70, 30), new Vector2(70, 70), new Vector2(30, 70) })
+						square.AddPoint(new Vector3(p, 0));
+					square.Render();
+					Assert.Equal(Color.FromArgb(255, 0, 0), at(50, 50));
 					// a figure eight has no single loop
 					Stroke eight = new Stroke { fillColor = Color.Red };
 					foreach (Vector2 p in new[] { new Vector2(10, 10), new Vector2(90, 90), new Vector2(90, 10), new Vector2(10, 90) })

@@ -61,7 +61,7 @@ namespace MelsaTor
         }
         public static bool operator ==(MyColor a, System.Drawing.Color b)
         {
-            return a != null && b != null && a.A == b.A && a.R == b.R && a.G == b.G && a.B == b.B;
+            return a == new MyColor(b);
         }
         public static bool operator !=(MyColor a, System.Drawing.Color b)
         {

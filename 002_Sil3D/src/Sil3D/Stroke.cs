@@ -208,6 +208,7 @@ namespace Sil3D
                 }
                 Gl.glPopMatrix();
             }
+            sGl.glColor(color);
             Gl.glBegin(Gl.GL_LINE_STRIP);
             foreach (Vector3 p in points) {
                 sGl.glVertex(p);
@@ -821,7 +822,7 @@ namespace Sil3D
         }
 
         private void FloodFill() {
-            Stroke loop = FindLoop();
+            Stroke loop = Closed ? this : FindLoop();
             if (loop == null) {
                 return;
             }
