@@ -73,9 +73,9 @@ namespace Sil3D.Tests
 		}
 
 		/// <summary>
-		/// Runs an action that opens modal dialogs, closing each one; returns their titles.
+		/// Runs an action that opens modal dialogs, closing or answering each one; returns their titles.
 		/// </summary>
-		public static string CloseDialogs(Action action)
+		public static string CloseDialogs(Action action, Action<Form> answer = null)
 		{
 			string titles = "";
 			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
@@ -85,7 +85,8 @@ namespace Sil3D.Tests
 				foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !(f is MainWindow)).ToList())
 				{
 					titles += f.Text + ";";
-					f.Close();
+					if (answer != null) answer(f);
+					else f.Close();
 				}
 			};
 			timer.Start();
@@ -397,6 +398,11 @@ namespace Sil3D.Tests
 				Assert.Equal(30, side.guideImage.Width);
 				side.LoadGuideImage("");
 				Assert.Null(side.guideImage);
+				Button load = side.Controls.OfType<Button>().Single(c => c.Text == "Load guide image");
+				string notImage = System.IO.Path.GetTempFileName();
+				Ui.CloseDialogs(load.PerformClick, f => { f.Controls.OfType<ComboBox>().Single(c => c.Text == "").Text = notImage; f.Controls.OfType<Button>().Single(c => c.Text == "Open").PerformClick(); });
+				Assert.Equal("Load guide image", load.Text);
+				Assert.StartsWith("Error loading guide image", Logging.log.messages.Last());
 			});
 		}
 

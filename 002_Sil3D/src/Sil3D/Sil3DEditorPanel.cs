@@ -708,7 +708,8 @@ public class Sil3DEditorPanel : UserControl
 	void loadGuideImageButton_Click(object sender, EventArgs e)
 	{
 		// The button toggles: with an image set it clears the name and passes the empty name on,
-		// which drops the image. A cancelled dialog leaves everything unchanged.
+		// which drops the image. A cancelled dialog or a file that is no image leaves everything
+		// unchanged.
 		if(guideImageFilename != "") {
 			guideImageFilename = "";
 			loadGuideImageButton.Text = "Load guide image";
@@ -720,9 +721,14 @@ public class Sil3DEditorPanel : UserControl
 			ofd.Filter = "Image files|*.jpg;*.png;*.bmp;*.tga;*.gif|All|*.*";
 			ofd.RestoreDirectory = true;
 			if(ofd.ShowDialog() == DialogResult.OK) {
-				guideImageFilename = ofd.FileName;
-				loadGuideImageButton.Text = "Clear guide image";
-				LoadGuideImage(guideImageFilename);
+				try {
+					LoadGuideImage(ofd.FileName);
+					guideImageFilename = ofd.FileName;
+					loadGuideImageButton.Text = "Clear guide image";
+				}
+				catch(Exception ex) {
+					Logging.RecoverableError("Error loading guide image " + ofd.FileName + ": " + ex.Message);
+				}
 			}
 		}
 	}
@@ -733,8 +739,8 @@ public class Sil3DEditorPanel : UserControl
 			guideImage = null;
 		}
 		else {
-			// The Bitmap constructor throws if the file is missing or not an image, and the
-			// exception leaves the click handler.
+			// The Bitmap constructor throws if the file is missing or not an image, keeping the
+			// old image; the click handler logs the error.
 			guideImage = new Bitmap(filename);
 		}
 		Invalidate();
