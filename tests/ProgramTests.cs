@@ -101,6 +101,16 @@ namespace Sil3D.Tests
 			Application.DoEvents();
 		}
 
+		/// <summary>
+		/// Holds or releases Shift as Control.ModifierKeys reads it, from Mono's X11 keyboard state.
+		/// </summary>
+		public static void Shift(bool down)
+		{
+			object keyboard = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11").GetField("Keyboard", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+			byte[] keys = (byte[])keyboard.GetType().GetField("key_state_table", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(keyboard);
+			keys[(int)Keys.ShiftKey] = (byte)(down ? 0x80 : 0);
+		}
+
 		public static void Drag(Sil3DEditorPanel editor, double x0, double y0, double x1, double y1)
 		{
 			Move(editor, x0, y0);
@@ -603,6 +613,15 @@ namespace Sil3D.Tests
 				Ui.Drag(w.editors[0], 50, 50, 80, 80);
 				Assert.Contains(part.silhouettes.Single(s => s.projection == Matrix4x4.IDENTITY).spline.handles, h => h.position == new Vector2(80, 80));
 				Assert.Equal(50 + 30 * 100.0 / 130, part.part3D.vh.Vertices.Max(v => v.pos.X), 6);
+				// shift-clicking another outline only selects it; dragging then moves no handle
+				Ui.Press(w.editors[0], 300, 300);
+				Ui.Square(w, 0, 150, -50, 40);
+				w.toolRadioButtons[w.handlePointerTool].Checked = true;
+				Ui.Shift(true);
+				Ui.Drag(w.editors[0], 170, -50, 170, -30);
+				Ui.Shift(false);
+				Assert.Contains(part.silhouettes.Single(s => s.projection == Matrix4x4.IDENTITY).spline.handles, h => h.position == new Vector2(80, 80));
+				Assert.Equal(new Vector2(150, -50), w.AllParts[1].silhouettes.Single().spline.handles[0].position);
 			});
 		}
 	}

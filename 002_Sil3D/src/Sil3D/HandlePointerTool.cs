@@ -59,6 +59,7 @@ namespace Sil3D {
 				if(closestS != null) {
 					if(Control.ModifierKeys == Keys.Shift) { // If shift is pressed we are just selecting
                         closestS.Select();
+                        mode = Mode.Selected;
 					} else { // If shift isn't pressed, we are moving stuff around
 						if(silhouettes.Any(s => s.selected && s.spline.SmoothPolygon.Distance(input.MouseWorldPos) < HandlePointerTool.SELECT_DISTANCE / input.Zoom)) {
 							mode = Mode.GrabbedEdge;
