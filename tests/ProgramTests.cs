@@ -488,6 +488,14 @@ namespace Sil3D.Tests
 				BoundingBox2 box = w.AllParts.Single().silhouettes.Single().spline.SmoothPolygon.BoundingBox;
 				Assert.Equal(new Vector2(-50, -50), box.min);
 				Assert.Equal(new Vector2(150, 150), box.max);
+				// dragged away and back, the box comes back
+				Ui.Move(w.editors[0], 150, 150);
+				w.editors[0].input.LmbState = true;
+				Ui.Move(w.editors[0], 200, 200);
+				Ui.Move(w.editors[0], 150, 150);
+				w.editors[0].input.LmbState = false;
+				box = w.AllParts.Single().silhouettes.Single().spline.SmoothPolygon.BoundingBox;
+				Assert.Equal(new Vector2(150, 150), box.max);
 			});
 		}
 

@@ -166,6 +166,7 @@ namespace Sil3D
                             }
 
                             originalTransformBox = transformBox;
+                            grabbedTransformHandle = transformBox.Handles[grabbedTransformHandle.index];
 
                             foreach (Part part in Program.window.SelectedParts)
                                 if (part.SmoothingType == PartSmoothingType.noSmoothing)
