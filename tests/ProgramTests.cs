@@ -228,6 +228,10 @@ namespace Sil3D.Tests
 				Part part = w.AllParts.Single();
 				Assert.Equal(2, part.silhouettes.Count);
 				Assert.Equal(Matrix4x4.SIDE_VIEW, part.silhouettes[1].projection);
+				// a moved instance: its box is moved once, and box faces seen edge-on give no hint
+				PartInstance placed = new PartInstance { part = part, Transformation = Matrix4x4.TranslationMatrix(new Vector3(0, 30, 40)) };
+				Assert.Equal(90, placed.GenerateSilhouettes(Matrix4x4.IDENTITY).Single().depth, 6);
+				Assert.Equal(2, placed.GenerateSilhouettes(Matrix4x4.TOP_VIEW).Count);
 			});
 		}
 

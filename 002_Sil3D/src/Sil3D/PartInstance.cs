@@ -42,8 +42,8 @@ namespace Sil3D
 		public List<SilhouetteInstance> GenerateSilhouettes(Matrix4x4 editorProjection)
 		{
 			var box = FindBoundingBox();
-			var corner1 = editorProjection.Transpose*Transformation*box.min;
-			var corner2 = editorProjection.Transpose*Transformation*box.max;
+			var corner1 = editorProjection.Transpose*box.min;
+			var corner2 = editorProjection.Transpose*box.max;
 			// The larger editor-space Z of the two box corners, copied to every instance and hint
 			// made by this call.
 			double depth = Math.Max(corner1.Z, corner2.Z);
@@ -116,7 +116,7 @@ namespace Sil3D
 						// Face normal from the cross product of two edges from face[0]; faces
 						// whose editor-space normal has near-zero Z are seen edge-on and skipped.
 						Vector3 normal = (face[1] - face[0]).CrossProduct(face[2] - face[0]);
-						Vector3 n = editorProjection.Transpose*Transformation*normal;
+						Vector3 n = editorProjection.Transpose*Transformation.RotationPart*normal;
 						if (Math.Abs(n.Z) < 0.001) continue;
 						SilhouetteInstance sil = new SilhouetteInstance();
 						sil.projectionIntoEditorSpace = Matrix4x4.IDENTITY;
