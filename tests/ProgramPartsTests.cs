@@ -83,6 +83,7 @@ namespace Sil3D.Tests
 						return stroke;
 					};
 					lasso(new Stroke { fillColor = Color.Green }).Render();
+					Assert.Equal(4, lasso(new Stroke()).FindLoop().points.Count);
 					byte[] px = new byte[3];
 					Func<int, int, Color> at = (x, y) => { Gl.glReadPixels(x, y, 1, 1, Gl.GL_RGB, Gl.GL_UNSIGNED_BYTE, px); return Color.FromArgb(px[0], px[1], px[2]); };
 					Assert.Equal(Color.FromArgb(0, 128, 0), at(50, 50));

@@ -662,11 +662,13 @@ namespace Sil3D
                     return null;
                 }
             
-                Point n1 = new Point(current.pos);
-                final.AddPoint(n1);
+                Point n1 = final.points.Count == 0 ? new Point(current.pos) : final.points[final.points.Count - 1];
+                if (n1.graph == null)
+                    final.AddPoint(n1);
 
-                Point n2 = new Point(next.pos);
-                final.AddPoint(n2);
+                Point n2 = next == start ? final.points[0] : new Point(next.pos);
+                if (n2.graph == null)
+                    final.AddPoint(n2);
 
                 final.AddEdge(new Edge(n1, n2));
 
