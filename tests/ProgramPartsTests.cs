@@ -57,6 +57,14 @@ namespace Sil3D.Tests
 			silhouette.Reverse();
 			Assert.Equal(new Vector2(0, 0), silhouette.segments[0].a);
 			Assert.Equal(new Vector2(0, 100), silhouette.segments[0].b);
+			// resampling keeps an open stroke's end and a closed stroke's corners
+			Stroke line = new Stroke();
+			line.AddPoint(new Vector3(0, 0, 0));
+			line.AddPoint(new Vector3(100, 0, 0));
+			line.ResamplePoints(3);
+			Assert.Equal(new[] { 0.0, 50, 100 }, line.points.Select(p => p.X));
+			stroke.ResamplePoints(4);
+			Assert.Equal(new[] { new Vector2(0, 0), new Vector2(100, 0), new Vector2(100, 100), new Vector2(0, 100) }, stroke.points.Select(p => p.Vector2));
 		}
 
 		[Fact]

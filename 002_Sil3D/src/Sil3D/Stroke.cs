@@ -352,13 +352,14 @@ namespace Sil3D
                 Stroke n_copy = new Stroke(this);
                 n_copy.Closed = false;
                 n_copy.points.Add(n_copy.points[0]);
-                n_copy.ResamplePoints(newNumPoints);
+                n_copy.ResamplePoints(newNumPoints + 1);
+                n_copy.points.RemoveAt(newNumPoints);
                 points.Clear();
                 points.AddRange(n_copy.points);
                 return;
             }
 
-            double d = Length() / (double)newNumPoints;
+            double d = Length() / (double)(newNumPoints - 1);
 
             List<Vector3> newPoints = new List<Vector3>();
 
