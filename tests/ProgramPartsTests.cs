@@ -45,6 +45,7 @@ namespace Sil3D.Tests
 			foreach (Vector2 p in new[] { new Vector2(0, 0), new Vector2(100, 0), new Vector2(100, 100), new Vector2(0, 100) })
 				stroke.AddPoint(new Vector3(p, 0));
 			Assert.Equal(300, stroke.Length());
+			Assert.Equal(100, stroke.LengthAtIndex(1));
 			stroke.Closed = true;
 			Assert.Equal(400, stroke.Length());
 			Vector2 closest; double distance; int previous;

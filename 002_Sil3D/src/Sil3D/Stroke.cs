@@ -322,7 +322,7 @@ namespace Sil3D
         public double LengthAtIndex(int index) {
             double d = 0;
 
-            for (int i = 1; i < index; i++) {
+            for (int i = 1; i <= index; i++) {
                 Vector3 p1 = points[i - 1];
                 Vector3 p2 = points[i];
                 d += (p2 - p1).Length();
