@@ -16,6 +16,8 @@ namespace Sil3D.Tests
 		public static int size = 5;
 		[Controllable(Caption = "Shown", Type = ControllableAttribute.ControllerType.Checkbox)]
 		public static bool shown;
+		[Controllable(Caption = "Scale", Type = ControllableAttribute.ControllerType.Textbox, Min = -10, Max = 10)]
+		public static double scale = 1;
 		public static double notControlled;
 	}
 
@@ -26,7 +28,7 @@ namespace Sil3D.Tests
 		{
 			ControllerPanel panel = new ControllerPanel();
 			panel.AddControllers(typeof(ControlledSettings));
-			TextBox text = panel.Controls.OfType<TextBox>().Single();
+			TextBox text = panel.Controls.OfType<TextBox>().First();
 			CheckBox check = panel.Controls.OfType<CheckBox>().Single();
 			Assert.Equal("5", text.Text);
 			Assert.Equal(25, check.Top - text.Top + 5);
@@ -36,6 +38,13 @@ namespace Sil3D.Tests
 			Assert.Equal(3, ControlledSettings.size);
 			check.Checked = true;
 			Assert.True(ControlledSettings.shown);
+			// typed keystroke by keystroke, a partial entry is neither rewritten nor reverted
+			TextBox scale = panel.Controls.OfType<TextBox>().Last();
+			scale.Text = "";
+			foreach (char c in "-2.5")
+				scale.Text += c;
+			Assert.Equal("-2.5", scale.Text);
+			Assert.Equal(-2.5, ControlledSettings.scale);
 		}
 
 		[Fact]

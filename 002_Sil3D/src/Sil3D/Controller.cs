@@ -2,7 +2,8 @@
  * Binds Windows Forms inputs to static settings found by reflection, so each control edits one
  * value directly. A caller calls Initialize, which stores the attribute, member, panel and
  * position and then builds the controls. Controls show the value read through FieldValue, write
- * through it on change, then re-read it so the screen shows what was actually stored.
+ * through it on change, then re-read it so the screen shows what was actually stored; a text box
+ * re-reads it only when left, so that a number can be typed keystroke by keystroke.
  */
 using System;
 using System.Linq;
@@ -120,6 +121,7 @@ namespace Sil3D
 			panel.Controls.Add(textBox);
 			Refresh();
 			textBox.TextChanged+=new System.EventHandler(this.textBox_TextChanged);
+			textBox.Leave+=(s,e)=>Refresh();
 		}
 		private void Refresh()
 		{
@@ -132,7 +134,7 @@ namespace Sil3D
 			{
 				// Input is clamped, then truncated when Integral: with Min 0 and Max 10, 12.7
 				// becomes 10 and 3.9 becomes 3. Unparsable text, including an empty box, beeps and
-				// keeps the stored value, which Refresh puts back into the box.
+				// keeps the stored value, which Refresh puts back into the box when it is left.
 				value=Convert.ToDouble(textBox.Text);
 				if(value<att.Min)value=att.Min;
 				if(value>att.Max)value=att.Max;
@@ -144,7 +146,6 @@ namespace Sil3D
 				value=FieldValue;
 			}
 			FieldValue=value;
-			Refresh();
 		}
 	}
 	public class CheckboxController:Controller
