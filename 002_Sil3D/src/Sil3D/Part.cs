@@ -347,9 +347,9 @@ namespace Sil3D {
 
             if(AllSharp) {
                 // If all the meshes we just got are sharp, then don't bevel them.
-                part3D.GenerateFromVisualHulls(visualHulls, Beveling);
-            } else {
                 part3D.GenerateFromVisualHulls(visualHulls, 0);
+            } else {
+                part3D.GenerateFromVisualHulls(visualHulls, Beveling);
             }
 			
 
