@@ -601,6 +601,7 @@ public class Sil3DEditorPanel : UserControl
 			// it covers everything painted before it.
 			var pos = SilhouetteSpaceToScreenSpace(new Vector2(-guideImage.Width/2, -guideImage.Height/2));
 			e.Graphics.DrawImage(guideImage, new Rectangle((int)pos.X, (int)pos.Y, (int)(guideImage.Width * input.Zoom), (int)(guideImage.Height * input.Zoom)), 0, 0, guideImage.Width, guideImage.Height, GraphicsUnit.Pixel, ia);
+			ia.Dispose();
 		}
 
 		e.Graphics.Restore(localState);
