@@ -736,6 +736,7 @@ public class Sil3DEditorPanel : UserControl
 
 	public void LoadGuideImage(string filename)
 	{					
+		Image oldImage = guideImage;
 		if(filename == "") {
 			guideImage = null;
 		}
@@ -744,6 +745,8 @@ public class Sil3DEditorPanel : UserControl
 			// old image; the click handler logs the error.
 			guideImage = new Bitmap(filename);
 		}
+		if(oldImage != null)
+			oldImage.Dispose();
 		Invalidate();
 	}
 
