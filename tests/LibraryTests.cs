@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
@@ -57,6 +58,7 @@ namespace Sil3D.Tests
 			List<Facet> tris = l.BreakIntoTriangles(true);
 			Assert.Equal(4, tris.Count);
 			Assert.Equal(75, tris.Sum(t => t.Area), 6);
+			Assert.True(p.AddFacet(PolygonTests.Poly(10, 5, 5, 5, 5, 0, 0, 0, 0, 10, 10, 10), m, 5).Normal.Dot(sq.Normal) > 0.99); // starting at the reflex corner
 			Assert.Same(tris[0], tris[0].BreakIntoTriangles(false).Single());
 		}
 
@@ -96,7 +98,7 @@ namespace Sil3D.Tests
 			foreach (Vector2 c in new[] { P(0, 0), P(4, 3), P(0, 6) }) open.AddHandle(c).smoothingType = Spline.SmoothingType.Sharp;
 			Spline mirrored = open.GetMirroredSpline();
 			Assert.True(mirrored.Closed);
-			Assert.Equal(new[] { P(0, 0), P(4, 3), P(0, 6), P(0, 6), P(-4, 3), P(0, 0) }, mirrored.handles.Select(h => h.position));
+			Assert.Equal(new[] { P(0, 0), P(4, 3), P(0, 6), P(0, 6), P(-4, 3) }, mirrored.handles.Select(h => h.position)); // the first is its own mirror
 			Assert.Null(sharp.GetMirroredSpline());
 		}
 
@@ -105,6 +107,8 @@ namespace Sil3D.Tests
 		{
 			string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 			Directory.CreateDirectory(dir);
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // reads 0.5 as 5 and writes 0,5
 			try
 			{
 				File.WriteAllText(Path.Combine(dir, "a.mtl"), "newmtl red\nKd 1 0 0.5\nNs 500\n");
@@ -129,8 +133,11 @@ namespace Sil3D.Tests
 					});
 				}
 				Assert.Null(load("none.obj", 1));
+				File.WriteAllText(Path.Combine(dir, "c.obj"), "v 0 0 0\nv 1 0 0\nv 0 1 0\nvn 0 0 1\nf 1 2 3\ng G\nf 1//1 3//1 2//1\n");
+				load("c.obj", 1).Save(Path.Combine(dir, "d.obj")); // faces before a group, none with a material
+				Assert.Equal(new[] { 1, 1 }, load("d.obj", 1).submeshes.Select(s => s.triangles.Count));
 			}
-			finally { Directory.Delete(dir, true); }
+			finally { CultureInfo.CurrentCulture = culture; Directory.Delete(dir, true); }
 		}
 
 		[Fact]
@@ -175,7 +182,7 @@ namespace Sil3D.Tests
 		}
 
 		public class Item : ICloneable { public int v; public object Clone() { return new Item { v = v }; } }
-		public class Thing : BaseCloneable { public int n; public Item item = new Item(); public List<Item> list = new List<Item>(); public Dictionary<string, Item> dict = new Dictionary<string, Item>(); }
+		public class Thing : BaseCloneable { public int n; public string unset; public Item item = new Item(); public List<Item> list = new List<Item>(); public Dictionary<string, Item> dict = new Dictionary<string, Item>(); }
 
 		[Fact]
 		public void BaseCloneableClonesFieldsAndElements()
@@ -209,7 +216,7 @@ namespace Sil3D.Tests
 			Assert.True(new List<int> { 1, 1, 2 }.SameElements(new List<int> { 1, 2, 2 }));
 			Assert.False(l.AllSame(s => s.Length));
 			Assert.Equal(P(2, 3), new[] { P(1, 2), P(3, 4) }.Average(v => v));
-			Assert.True(new PairSame<string>("a", "b").HasElements("b", "a"));
+			Assert.True(new PairSame<int>(1, 2).HasElements(2, 1));
 		}
 
 		[Fact]

@@ -84,6 +84,9 @@ namespace Sil3D.Tests
 						TextureInfo t = sGl.LoadTexture(file);
 						Assert.Equal(new Point(7, 5), t.size.Point);
 						Assert.True(t.id > 0);
+						Mesh.Submesh s = new Mesh.Submesh { material = new Mesh.Material { diffuse = new MyColor(1, 0, 0, 0.5) } };
+						s.RenderGL(1);
+						Assert.Equal(new MyColor(1, 0, 0, 0.5), s.material.diffuse); // rendering keeps the material's colour
 					}
 				});
 			}

@@ -74,6 +74,7 @@ namespace Sil3D.Tests
 			Assert.True(Orientation.FromLine(V(0, 0, 5)) == new Orientation(V(-1, 0, 0), V(0, 0, 1), V(0, 1, 0)));
 			// along X another helper axis is needed
 			Assert.True(Orientation.FromLine(V(1, 0, 0)) == new Orientation(V(0, 1, 0), V(1, 0, 0), V(0, 0, -1)));
+			Assert.True(Orientation.FromLine(V(-3, 0, 0)) == new Orientation(V(0, 1, 0), V(-1, 0, 0), V(0, 0, 1)));
 			Assert.True(new Orientation(Matrix4x4.TranslationMatrix(V(7, 8, 9)) * Matrix4x4.ScaleMatrix(3)) == Orientation.IDENTITY);
 			// built as Z·X·Y, X negated
 			Assert.True(new Orientation(0.3, 0.4, 0.5) == new Orientation(Matrix4x4.RotationMatrixZ(0.5) * Matrix4x4.RotationMatrixX(-0.3) * Matrix4x4.RotationMatrixY(0.4)));
@@ -91,6 +92,8 @@ namespace Sil3D.Tests
 			Assert.Equal(Plane.Side.Positive, p.OnSide(V(7, 7, 6)));
 			Assert.Equal(Plane.Side.Negative, p.OnSide(V(1, 1, 4)));
 			Assert.Equal(Plane.Side.OnPlane, p.OnSide(V(9, 9, 5)));
+			Eq(V(1, 2, 5), p.ProjectPointOntoPlane(V(1, 2, 3))); // the normal's length is 6
+			Eq(V(4, 0, 0), Plane.FromThreePoints(V(4, 0, 0), V(4, 0.1, 0), V(4, 0, 0.1)).Origin); // normal (0.01, 0, 0)
 			Eq(V(0, 3, 0), new Plane { n = V(0, 1, 0), d = -3 }.Origin);
 			// plane x = 5: the normal lies along X, so the second helper axis is used
 			Plane q = Plane.FromPointAndNormal(V(5, 0, 0), V(1, 0, 0));

@@ -69,6 +69,28 @@ namespace Sil3D.Tests
 		}
 
 		[Fact]
+		public void NearestPointsAndSegmentsInsideASquare()
+		{
+			Polygon two = AddContour(Square(0, 0, 10), false, 20, 0, 20, 10, 30, 10, 30, 0);
+			Eq(P(20, 3), two.ClosestPointOnEdge(P(18, 3)));
+			Polygon sq = Square(0, 0, 10);
+			LineSegment2 s = GeometryFuncs.IntersectPolygonWithLineSegment(sq, new LineSegment2(P(-5, 5), P(5, 5))).Single();
+			Eq(P(0, 5), s.a); Eq(P(5, 5), s.b); // runs to the segment's end, 10 along
+			s = GeometryFuncs.IntersectPolygonWithLineSegment(sq, new LineSegment2(P(2, 0), P(6, 0))).Single();
+			Eq(P(2, 0), s.a); Eq(P(6, 0), s.b); // lying on an edge
+		}
+
+		[Fact]
+		public void ContourResampling()
+		{
+			Polygon p = Square(0, 0, 10);
+			p.contours[0].ResampleAccurate(8); // every 5 along, the closing edge too
+			Assert.Equal(new[] { P(0, 0), P(0, 5), P(0, 10), P(5, 10), P(10, 10), P(10, 5), P(10, 0), P(5, 0) }, p.vertices.Select(v => v.pos));
+			p.contours[0].ResampleSimple(4);
+			Assert.Equal(new[] { P(0, 0), P(0, 10), P(10, 10), P(10, 0) }, p.vertices.Select(v => v.pos));
+		}
+
+		[Fact]
 		public void EarCuttingCoversAConcavePolygon()
 		{
 			Polygon l = Poly(L);

@@ -25,7 +25,7 @@ namespace MelsaTor
                 if (t != null)
                 {
                     var c = (ICloneable) fieldInfo.GetValue(this);
-                    cloneFields[n].SetValue(clone, c.Clone());
+                    cloneFields[n].SetValue(clone, c?.Clone());
                 }
                 else
                 {
@@ -35,7 +35,7 @@ namespace MelsaTor
                 }
 
                 t = fieldInfo.FieldType.GetInterface("IEnumerable", true);
-                if (t != null)
+                if (t != null && fieldInfo.GetValue(this) != null)
                 {
                     var enumerable = (IEnumerable) fieldInfo.GetValue(this);
                     var u = cloneFields[n].FieldType.GetInterface("IList", true);
@@ -51,7 +51,7 @@ namespace MelsaTor
                         }
                         foreach (var o in enumerable)
                         {
-                            t = o.GetType().GetInterface("ICloneable", true);
+                            t = o?.GetType().GetInterface("ICloneable", true);
                             if (t != null)
                             {
                                 var c = (ICloneable) o;
@@ -74,7 +74,7 @@ namespace MelsaTor
                         e = 0;
                         foreach (DictionaryEntry o in (IDictionary) enumerable)
                         {
-                            t = o.Value.GetType().GetInterface("ICloneable", true);
+                            t = o.Value?.GetType().GetInterface("ICloneable", true);
                             if (t != null)
                             {
                                 var c = (ICloneable) o.Value;

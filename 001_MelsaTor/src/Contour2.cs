@@ -104,6 +104,7 @@ namespace MelsaTor
                 Vertex2 v1 = vertices.PreviousWrapping(vertexCount);
                 Vertex2 v_cur = vertices[vertexCount];
                 Vertex2 v2 = vertices.NextWrapping(vertexCount);
+                v_cur.connectedVertices.Clear();
                 if (vertexCount > 0 || Closed)
                 {
                     if (!v1.locked)
@@ -194,30 +195,31 @@ namespace MelsaTor
             List<Vector2> newPositions = new List<Vector2>();
             newPositions.Add(vertices[0].pos);
             int segment = 0;
+            int numSegments = Closed ? vertices.Count : vertices.Count - 1;
             double remaining = 0;
             for (int count = 1; count < newNumVertices; count++)
             {
-                if (segment >= vertices.Count - 1)
+                if (segment >= numSegments)
                 {
                     newPositions.Add(vertices[vertices.Count - 1].pos);
                     continue;
                 }
                 remaining += step;
                 Vector2 start = vertices[segment].pos;
-                Vector2 end = vertices[segment + 1].pos;
+                Vector2 end = vertices[(segment + 1) % vertices.Count].pos;
                 while ((end - start).Length() < remaining)
                 {
                     remaining -= (end - start).Length();
                     segment++;
-                    if (segment >= vertices.Count - 1)
+                    if (segment >= numSegments)
                     {
                         newPositions.Add(vertices[vertices.Count - 1].pos);
                         break;
                     }
                     start = vertices[segment].pos;
-                    end = vertices[segment + 1].pos;
+                    end = vertices[(segment + 1) % vertices.Count].pos;
                 }
-                if (segment < vertices.Count - 1)
+                if (segment < numSegments)
                 {
                     double segmentLength = (end - start).Length();
                     Vector2 newPos;
@@ -248,6 +250,8 @@ namespace MelsaTor
                 if (oldFraction >= newFraction)
                     newPositions.Add(vertices[count].pos);
             }
+            foreach (Vertex2 v in vertices)
+                parent.vertices.Remove(v);
             vertices.Clear();
             edges.Clear();
             parent.edges.Clear();

@@ -198,18 +198,18 @@ namespace MelsaTor
 				
 				Vector3 third = CenterOfMass;
 				
-				// Adds cross products of consecutive vertex triples and stops once the sum's
-				// squared length reaches 0.001, so collinear runs at the start are skipped. For
-				// the square (0,0,0), (1,0,0), (1,1,0), (0,1,0), the first triple gives
-				// (−1,0,0)×(0,1,0) = (0,0,−1), and the loop ends there.
-				for(int i=0;normal.LengthSq()<0.001 && i<Vertices.Count;i++)
-				{
-					Vector3 first = Vertices[i].pos;
-					Vector3 second = Vertices[(i+1)%Vertices.Count].pos;
-					Vector3 third2 = Vertices[(i+2)%Vertices.Count].pos;
-					
-					normal += (first-second).CrossProduct(third2-second);
-				}
+				// Adds the cross products of the triangles that each contour's edges make with the
+				// center, over all edges, so reflex corners count against the rest and the sum is
+				// the area's normal. For the square (0,0,0), (1,0,0), (1,1,0), (0,1,0) it points
+				// along (0,0,−1).
+				foreach(Contour3 c in contours)
+					for(int i=0;i<c.Vertices.Count;i++)
+					{
+						Vector3 first = c.Vertices[i].pos;
+						Vector3 second = c.Vertices[(i+1)%c.Vertices.Count].pos;
+						
+						normal += (second-third).CrossProduct(first-third);
+					}
 				
 				Normal = normal.NormalizedCopy();
 				

@@ -159,8 +159,8 @@ namespace MelsaTor
                         else
                             finalStart = startT;
                         double finalEnd;
-                        if (endT > 1)
-                            finalEnd = 1;
+                        if (endT > l.Length)
+                            finalEnd = l.Length;
                         else
                             finalEnd = endT;
                         if (finalEnd > finalStart)
@@ -235,7 +235,7 @@ namespace MelsaTor
             if (endsInside)
             {
                 IntersectionGroup g = new IntersectionGroup();
-                g.t = 1;
+                g.t = l.Length;
                 g.numEnds = 1;
                 groups.Add(g);
             }
@@ -513,13 +513,13 @@ namespace MelsaTor
 					yint = p1.Y;
 				}
 			} else if (is_degen1) {
-				if (b * p1.X + d * p1.Y == f) {
+				if (b * p1.X + d * p1.Y == -f) {
 					ival = 1;
 					xint = p1.X;
 					yint = p1.Y;
 				}
 			} else if (is_degen2) {	
-				if (a * p3.X + c * p3.Y == e) {
+				if (a * p3.X + c * p3.Y == -e) {
 					ival = 1;
 					xint = p3.X;
 					yint = p3.Y;

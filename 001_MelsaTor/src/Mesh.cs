@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Globalization;
 
 namespace MelsaTor
 {
@@ -22,7 +23,8 @@ namespace MelsaTor
 
             public void RenderGL(double alpha)
             {
-                material.diffuse = new MyColor(Color.LightGray);
+                if (material == null)
+                    material = new Material { diffuse = new MyColor(Color.LightGray) };
 
                 sGl.glMaterial(Tao.OpenGl.Gl.GL_AMBIENT,
                                new MyColor(material.diffuse.R,
@@ -217,7 +219,7 @@ namespace MelsaTor
                     //make a new submesh to put faces in
                     if(currentMesh == null || currentMesh.triangles.Count > 0)
                     {
-                        line.Dequeue();
+                        line.Clear();
                         currentMesh = new Submesh();
                         r.submeshes.Add(currentMesh);
                     }
@@ -248,7 +250,8 @@ namespace MelsaTor
                 {
                     //get the name of the material and the material object
                     string name = line.Dequeue();
-                    Material m = materials[name];
+                    Material m;
+                    materials.TryGetValue(name, out m);
 
                     //have to make a new submesh?
                     if(currentMesh == null || currentMesh.material != null)
@@ -262,9 +265,9 @@ namespace MelsaTor
                 else if(type == "v")
                 {
                     Vector3 v = Vector3.ZERO;
-                    v.X = Convert.ToDouble(line.Dequeue());
-                    v.Y = Convert.ToDouble(line.Dequeue());
-                    v.Z = Convert.ToDouble(line.Dequeue());
+                    v.X = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
+                    v.Y = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
+                    v.Z = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
 
                     v *= scaling;
 
@@ -277,9 +280,9 @@ namespace MelsaTor
                 else if(type == "vn")
                 {
                     Vector3 v = Vector3.ZERO;
-                    v.X = Convert.ToDouble(line.Dequeue());
-                    v.Y = Convert.ToDouble(line.Dequeue());
-                    v.Z = Convert.ToDouble(line.Dequeue());
+                    v.X = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
+                    v.Y = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
+                    v.Z = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
 
                     normals.Add(v);
                 }
@@ -287,8 +290,8 @@ namespace MelsaTor
                 else if(type == "vt")
                 {
                     Vector2 v = Vector2.ZERO;
-                    v.X = Convert.ToDouble(line.Dequeue());
-                    v.Y = Convert.ToDouble(line.Dequeue());
+                    v.X = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
+                    v.Y = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
 
                     texCoords.Add(v);
                 }
@@ -300,6 +303,11 @@ namespace MelsaTor
                     //of them
 
                     //make the triangle
+                    if (currentMesh == null)
+                    {
+                        currentMesh = new Submesh();
+                        r.submeshes.Add(currentMesh);
+                    }
                     Triangle t = new Triangle();
                     t.submesh = currentMesh;
 
@@ -311,12 +319,12 @@ namespace MelsaTor
                         string str = line.Dequeue();
                         string[] indices = str.Split('/');
                         int vi = Convert.ToInt32(indices[0]);//vertex index
-                        int ti = Convert.ToInt32(indices[1]);//tex coord index
-                        int ni = Convert.ToInt32(indices[2]);//normal index
+                        int ti = indices.Length > 1 && indices[1] != "" ? Convert.ToInt32(indices[1]) : 0;//tex coord index, 0 if none
+                        int ni = indices.Length > 2 ? Convert.ToInt32(indices[2]) : 0;//normal index, 0 if none
 
                         //get the vertex/normal/texcoord values from the raw data
                         Vector3 v = pos[vi - 1];
-                        Vector3 n = normals[ni - 1];
+                        Vector3 n = ni > 0 ? normals[ni - 1] : Vector3.ZERO;
 
                         //each vertex can only be shared between faces if their
                         //normals are the same, so look for an existing vertex with
@@ -345,7 +353,7 @@ namespace MelsaTor
                         }
 
                         //but texcoords can always be duped
-                        t.texCoords[i] = texCoords[ti - 1];
+                        t.texCoords[i] = ti > 0 ? texCoords[ti - 1] : Vector2.ZERO;
                     }
                     currentMesh.triangles.Add(t);
                     triCount++;
@@ -422,9 +430,9 @@ namespace MelsaTor
                 else if(type == "Ka")
                 {
                     MyColor c = new MyColor();
-                    c.R = Convert.ToDouble(line.Dequeue());
-                    c.G = Convert.ToDouble(line.Dequeue());
-                    c.B = Convert.ToDouble(line.Dequeue());
+                    c.R = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
+                    c.G = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
+                    c.B = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
                     c.A = 1;
 
                     cur.ambient = c;
@@ -433,9 +441,9 @@ namespace MelsaTor
                 else if(type == "Kd")
                 {
                     MyColor c = new MyColor();
-                    c.R = Convert.ToDouble(line.Dequeue());
-                    c.G = Convert.ToDouble(line.Dequeue());
-                    c.B = Convert.ToDouble(line.Dequeue());
+                    c.R = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
+                    c.G = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
+                    c.B = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
                     c.A = 1;
 
                     cur.diffuse = c;
@@ -444,9 +452,9 @@ namespace MelsaTor
                 else if(type == "Ks")
                 {
                     MyColor c = new MyColor();
-                    c.R = Convert.ToDouble(line.Dequeue());
-                    c.G = Convert.ToDouble(line.Dequeue());
-                    c.B = Convert.ToDouble(line.Dequeue());
+                    c.R = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
+                    c.G = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
+                    c.B = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
                     c.A = 1;
 
                     cur.specular = c;
@@ -455,9 +463,9 @@ namespace MelsaTor
                 else if(type == "Ke")
                 {
                     MyColor c = new MyColor();
-                    c.R = Convert.ToDouble(line.Dequeue());
-                    c.G = Convert.ToDouble(line.Dequeue());
-                    c.B = Convert.ToDouble(line.Dequeue());
+                    c.R = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
+                    c.G = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
+                    c.B = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
                     c.A = 1;
 
                     cur.emissive = c;
@@ -465,7 +473,7 @@ namespace MelsaTor
                 //shininess?
                 else if(type == "Ns")
                 {
-                    cur.shininess = Convert.ToDouble(line.Dequeue());
+                    cur.shininess = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
                     if (cur.shininess > 128)
                     {
                         Logging.RecoverableError("Shininess value from material file " + filename + " is too high (" + cur.shininess + ")");
@@ -477,10 +485,15 @@ namespace MelsaTor
                         cur.shininess = 0; //most gfx cards don't handle negative shininess values
                     }
                 }
+                //transparency
+                else if(type == "d")
+                {
+                    cur.diffuse.A = Convert.ToDouble(line.Dequeue(), CultureInfo.InvariantCulture);
+                }
                 //a texture reference
                 else if(type == "map_Kd")
                 {
-                    cur.textureFilename = line.Dequeue();
+                    cur.textureFilename = string.Join(" ", line);
                     cur.texture = sGl.LoadTexture(Path.Combine(path, cur.textureFilename));
                 }
                 //comment?
@@ -498,7 +511,7 @@ namespace MelsaTor
         {
             string mtlfile = Path.ChangeExtension(filename, "mtl");
 
-            List<Material> materials = submeshes.Select(s => s.material).Distinct().ToList();
+            List<Material> materials = submeshes.Select(s => s.material).Where(m => m != null).Distinct().ToList();
 
             //save materials
             TextWriter t = new StreamWriter(mtlfile);
@@ -511,11 +524,11 @@ namespace MelsaTor
                 t.WriteLine("illum 1");
                 if(m.textureFilename != "")
                     t.WriteLine("map_Kd " + m.textureFilename);
-                t.WriteLine("Kd " + m.diffuse.R + " " + m.diffuse.G + " " + m.diffuse.B);
-                t.WriteLine("Ka " + m.ambient.R + " " + m.ambient.G + " " + m.ambient.B);
-                t.WriteLine("Ks " + m.specular.R + " " + m.specular.G + " " + m.specular.B);
-                t.WriteLine("Ke " + m.emissive.R + " " + m.emissive.G + " " + m.emissive.B);
-                t.WriteLine("d " + m.diffuse.A);
+                t.WriteLine(FormattableString.Invariant($"Kd {m.diffuse.R} {m.diffuse.G} {m.diffuse.B}"));
+                t.WriteLine(FormattableString.Invariant($"Ka {m.ambient.R} {m.ambient.G} {m.ambient.B}"));
+                t.WriteLine(FormattableString.Invariant($"Ks {m.specular.R} {m.specular.G} {m.specular.B}"));
+                t.WriteLine(FormattableString.Invariant($"Ke {m.emissive.R} {m.emissive.G} {m.emissive.B}"));
+                t.WriteLine(FormattableString.Invariant($"d {m.diffuse.A}"));
                 t.WriteLine();
             }
             t.Close();
@@ -533,7 +546,8 @@ namespace MelsaTor
             foreach(Submesh s in submeshes)
             {
                 t.WriteLine("g Group" + submeshes.IndexOf(s));
-                t.WriteLine("usemtl Mat" + materials.IndexOf(s.material));
+                if (s.material != null)
+                    t.WriteLine("usemtl Mat" + materials.IndexOf(s.material));
 
                 foreach(Triangle tri in s.triangles)
                 {
@@ -541,9 +555,9 @@ namespace MelsaTor
                     for(int i = 0; i < 3; i++)
                     {
                         Vertex v = tri.vertices[i];
-                        t.WriteLine("v " + v.pos.X + " " + v.pos.Y + " " + v.pos.Z);
-                        t.WriteLine("vn " + v.normal.X + " " + v.normal.Y + " " + v.normal.Z);
-                        t.WriteLine("vt " + tri.texCoords[i].X + " " + tri.texCoords[i].Y);
+                        t.WriteLine(FormattableString.Invariant($"v {v.pos.X} {v.pos.Y} {v.pos.Z}"));
+                        t.WriteLine(FormattableString.Invariant($"vn {v.normal.X} {v.normal.Y} {v.normal.Z}"));
+                        t.WriteLine(FormattableString.Invariant($"vt {tri.texCoords[i].X} {tri.texCoords[i].Y}"));
                         f += iter + "/" + iter + "/" + iter + " ";
                         iter++;
                     }

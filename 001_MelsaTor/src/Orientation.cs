@@ -218,11 +218,11 @@ namespace MelsaTor
 		{
 			Vector3 candidate;
 			// The line becomes the Y axis, Z is Y crossed with a helper axis, and X is then Y×Z,
-			// which gives three perpendicular unit vectors. When the line points nearly along +X
-			// (dot above 0.99), −Y is the helper instead.
+			// which gives three perpendicular unit vectors. When the line points nearly along ±X
+			// (dot above 0.99 either way), −Y is the helper instead.
 			Vector3 y = line.NormalizedCopy();
 			
-			if(y.Dot(Vector3.UNIT_X) > 0.99) //the line is close to the x axis, so use another axis
+			if(Math.Abs(y.Dot(Vector3.UNIT_X)) > 0.99) //the line is close to the x axis, so use another axis
 				candidate = new Vector3(0,-1,0);
 			else
 				candidate = new Vector3(1,0,0); //it is always safe to use the x axis initially

@@ -55,7 +55,7 @@ namespace MelsaTor
 
 		public bool HasElements(T a, T b)
 		{
-            return ((((object)this.a) == ((object)a)) && (((object)this.b) == ((object)b))) || (((object)this.a) == ((object)b) && ((object)this.b) == ((object)a));
+            return (Equals(this.a, a) && Equals(this.b, b)) || (Equals(this.a, b) && Equals(this.b, a));
 		}
 	}
 

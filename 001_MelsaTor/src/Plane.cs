@@ -18,12 +18,13 @@ namespace MelsaTor
             get
             {
                 // The code intersects the plane with the first axis whose normal component is
-                // large enough; for n = (0, 1, 0) and d = -3 the result is (0, 3, 0).
-                if (Math.Abs(n.Y) > 0.1)
+                // large enough against the normal's length; for n = (0, 1, 0) and d = -3 the
+                // result is (0, 3, 0).
+                if (Math.Abs(n.Y) > 0.1 * n.Length())
                 {
                     return new Vector3(0, -d / n.Y, 0);
                 }
-                if (Math.Abs(n.X) > 0.1)
+                if (Math.Abs(n.X) > 0.1 * n.Length())
                 {
                     return new Vector3(-d / n.X, 0, 0);
                 }
@@ -132,7 +133,7 @@ namespace MelsaTor
 
         public Vector3 ProjectPointOntoPlane(Vector3 pos)
         {
-            return pos + (Origin - pos).Dot(n)*n;
+            return pos + (Origin - pos).Dot(n)/n.LengthSq()*n;
         }
 
         public bool IntersectLine(Line line, out Vector3 intersectionPoint)

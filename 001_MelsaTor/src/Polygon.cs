@@ -113,6 +113,9 @@ namespace MelsaTor
 			edges.Clear ();
 			foreach (Contour2 c in contours)
 			{
+				c.edges.Clear ();
+				foreach (Vertex2 v in c.vertices)
+					v.connectedEdges.Clear ();
 				int maxVertIndex = c.vertices.Count - 1;
 				if (c.Closed)
 				{
@@ -255,6 +258,7 @@ namespace MelsaTor
 			{
 				Contour2 nc = CreateContour ();
 				nc.Closed = c.Closed;
+				nc.isHole = c.isHole;
 				foreach (Vertex2 v in c.vertices)
 				{
 					nc.AddVertex (v.pos);
@@ -518,7 +522,7 @@ namespace MelsaTor
 		}
 		public Vector2 ClosestPointOnEdge (Vector2 point)
 		{
-			return contours.Min (c => c.ClosestPointOnEdge (point));
+			return contours.Select (c => c.ClosestPointOnEdge (point)).ArgMin (p => p.Distance (point));
 		}
 		public Vertex2 FindClosestVertex (Vector2 point)
 		{
@@ -632,10 +636,33 @@ namespace MelsaTor
 				GpcWrapper.GpcWrapper.gpc_polygon_clip (op, ref poly1, ref poly2, ref result);
 				return new Polygon (result);
 			}
-			catch (System.Exception)
+			catch (System.Exception e)
 			{
+				Logging.RecoverableError ("Polygon clipping failed: " + e.Message);
 				return new Polygon ();
 			}
+			finally
+			{
+				FreeGpcPolygon (poly1);
+				FreeGpcPolygon (poly2);
+				GpcWrapper.GpcWrapper.gpc_free_polygon (ref result);
+			}
+		}
+
+		/// <summary>
+		/// Frees what GpcPolygon allocated.
+		/// </summary>
+		static void FreeGpcPolygon (GpcWrapper.gpc_polygon poly)
+		{
+			IntPtr pointer = poly.contour;
+			for (int loop = 0; loop < poly.num_contours; loop++)
+			{
+				GpcWrapper.gpc_vertex_list contourList = (GpcWrapper.gpc_vertex_list) System.Runtime.InteropServices.Marshal.PtrToStructure(pointer, typeof(GpcWrapper.gpc_vertex_list));
+				System.Runtime.InteropServices.Marshal.FreeCoTaskMem (contourList.vertex);
+				pointer = (IntPtr)((long)pointer + System.Runtime.InteropServices.Marshal.SizeOf(contourList));
+			}
+			System.Runtime.InteropServices.Marshal.FreeCoTaskMem (poly.hole);
+			System.Runtime.InteropServices.Marshal.FreeCoTaskMem (poly.contour);
 		}
 
 		protected List<Polygon> GetUnoptimizedTriangles()
@@ -643,7 +670,10 @@ namespace MelsaTor
 			GpcWrapper.gpc_polygon thisGPC = GpcPolygon;
 			GpcWrapper.gpc_tristrip strip = new GpcWrapper.gpc_tristrip();
 			GpcWrapper.GpcWrapper.gpc_polygon_to_tristrip (ref thisGPC, ref strip);
-			return gpc_tristrip_ToPolygons (strip);
+			FreeGpcPolygon (thisGPC);
+			List<Polygon> triangles = gpc_tristrip_ToPolygons (strip);
+			GpcWrapper.GpcWrapper.gpc_free_tristrip (ref strip);
+			return triangles;
 		}
 		private static List<Polygon> gpc_tristrip_ToPolygons(GpcWrapper.gpc_tristrip gpc_strip)
 		{

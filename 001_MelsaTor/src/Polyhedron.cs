@@ -124,6 +124,7 @@ namespace MelsaTor
 			Facets.Remove(f);
 			foreach(Edge e in f.Edges)
 			{
+				e.parentFacets.Remove(f);
 				e.refCount --;
 				if(e.refCount <= 0)
 					Edges.Remove(e);

@@ -15,14 +15,14 @@ namespace MelsaTor
 			if (key == null) {
 				key = Registry.CurrentUser.CreateSubKey(keyName);
 			}
-			key.SetValue(valueName, value);
+			using (key) key.SetValue(valueName, value);
 		}
 		public static Object GetValue(string keyName, string valueName)
 		{
 			RegistryKey key = Registry.CurrentUser.OpenSubKey(keyName);
 			if (key == null)
 				return null;
-			return key.GetValue(valueName);
+			using (key) return key.GetValue(valueName);
     }
   }
 }

@@ -410,7 +410,7 @@ namespace MelsaTor
 				newHandle.smoothingType = h.smoothingType;
 			}
 
-			foreach (Handle h in handles.ReversedCopy())
+			foreach (Handle h in handles.ReversedCopy().Take(handles.Count - 1)) // the first handle is its own mirror
 			{
 				Handle newHandle = newSpline.AddHandle(new Vector2(2f*minX - h.position.X, h.position.Y));
 				newHandle.segmentToNextHandleSmoothingType = h.segmentToNextHandleSmoothingType;

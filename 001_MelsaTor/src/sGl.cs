@@ -33,7 +33,10 @@ namespace MelsaTor
 		public static void ShutdownIL()
 		{
 			if (ilutInitialized)
+			{
 				Il.ilShutDown();
+				ilutInitialized = false;
+			}
 		}
 		
 		public static int LoadTexture(string filename, out Point2 imageSize, out System.Drawing.Bitmap bmp, bool loadBmp)

@@ -1,6 +1,6 @@
 /*
- * Stand-in for the native GPC polygon clipper (gpc_polygon_clip, gpc_polygon_to_tristrip) that
- * GpcWrapper declares, and for trianglelib's Triangulate that GeometryFuncs declares.
+ * Stand-in for the native GPC polygon clipper (gpc_polygon_clip, gpc_polygon_to_tristrip and their
+ * frees) that GpcWrapper declares, and for trianglelib's Triangulate that GeometryFuncs declares.
  * Clipping is handed to Clipper (Debian's libpolyclipping), on coordinates scaled by 2^30;
  * triangulation to GLU's tessellator. Inputs are filled even-odd; results are malloc'd.
  * Build: g++ -shared -fPIC -O2 -o libgpc.so gpc.cpp -lpolyclipping -lGLU
@@ -77,6 +77,15 @@ extern "C" void gpc_polygon_clip(gpc_op op, gpc_polygon *subject, gpc_polygon *c
 			result->contour[c].vertex[v].y = path[v].Y / SCALE;
 		}
 	}
+}
+
+/* Frees a result of gpc_polygon_clip. */
+extern "C" void gpc_free_polygon(gpc_polygon *p)
+{
+	for (int c = 0; c < p->num_contours; c++)
+		free(p->contour[c].vertex);
+	free(p->hole);
+	free(p->contour);
 }
 
 struct TessVertex
@@ -156,6 +165,14 @@ extern "C" void gpc_polygon_to_tristrip(gpc_polygon *polygon, gpc_tristrip *tris
 			tristrip->strip[s].vertex[v].y = t.triangles[s * 3 + v]->xyz[1];
 		}
 	}
+}
+
+/* Frees a result of gpc_polygon_to_tristrip. */
+extern "C" void gpc_free_tristrip(gpc_tristrip *t)
+{
+	for (int s = 0; s < t->num_strips; s++)
+		free(t->strip[s].vertex);
+	free(t->strip);
 }
 
 /* vertices holds x, y pairs; triangles gets three vertex indices per triangle, for free(). */

@@ -14,6 +14,10 @@ namespace GpcWrapper
 		public static extern void gpc_polygon_clip(GpcOperation op, ref gpc_polygon subject, ref gpc_polygon clip, ref gpc_polygon result);
 		[DllImport("gpc")]
 		public static extern void gpc_polygon_to_tristrip(ref gpc_polygon polygon, ref gpc_tristrip tristrip);
+		[DllImport("gpc")]
+		public static extern void gpc_free_polygon(ref gpc_polygon polygon);
+		[DllImport("gpc")]
+		public static extern void gpc_free_tristrip(ref gpc_tristrip tristrip);
 	}
 	public struct Vertex
 	{
