@@ -589,7 +589,7 @@ namespace Sil3D.Tests
 		public void TutorialShowsItsPageAndLoadsTheCompletedStep()
 		{
 			string directory = Environment.CurrentDirectory;
-			Environment.CurrentDirectory = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../002_Sil3D/src/Sil3D");
+			Environment.CurrentDirectory = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../Sil3D");
 			try
 			{
 				Ui.Run(w =>
