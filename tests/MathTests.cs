@@ -13,7 +13,7 @@ namespace Sil3D.Tests
 		public static void Eq(Vector3 e, Vector3 a, double tol = 1e-9) { Assert.True(e.Distance(a) < tol, "expected " + e + ", got " + a); }
 	}
 
-	// L1: vector, matrix and angle maths
+	// vector, matrix and angle maths
 	[Collection("Library")]
 	public class MathTests
 	{
@@ -60,9 +60,9 @@ namespace Sil3D.Tests
 			Assert.Equal(1.5 * Math.PI, new Angle(P(0, -2)).ToRadians(), 9);
 			Assert.Equal(0, new Angle(Vector2.ZERO).ToRadians());
 			Eq(P(-2, 1), new Angle(Math.PI / 2).RotateVector(P(1, 2)));
-			Assert.Equal(7 - 2 * Math.PI, new Angle1(7).ToRadians(), 9);
-			Assert.Equal(2 * Math.PI - 1, new Angle1(-1).ToRadians(), 9);
-			Angle1 a = new Angle1(P(0, -1));
+			Assert.Equal(7 - 2 * Math.PI, new RadianAngle(7).ToRadians(), 9);
+			Assert.Equal(2 * Math.PI - 1, new RadianAngle(-1).ToRadians(), 9);
+			RadianAngle a = new RadianAngle(P(0, -1));
 			Assert.Equal(-0.5 * Math.PI, a.ToMinRadians(), 9);
 			a.Rotate(Math.PI);
 			Assert.Equal(0.5 * Math.PI, a.ToRadians(), 9);

@@ -7,26 +7,24 @@ using System;
 namespace MelsaTor
 {
     [Serializable]
-    public struct Angle1
+    public struct RadianAngle
     {
         public double data;
         public static Angle ZERO = new Angle(0);
         //Stored as radians
 
-        public Angle1(double angle)
+        public RadianAngle(double angle)
         {
             // Clamp runs after construction and after Rotate, so data stays in range from then on.
             this.data = angle;
             Clamp();
         }
 
-        public Angle1(Vector2 v)
+        public RadianAngle(Vector2 v)
         {
-            double x = v.Y;
-            double y = v.X;
             // Atan2 takes y first, so the call receives v.Y then v.X. Its result lies in (-π, π],
             // and negative results are shifted up by 2π.
-            data = Math.Atan2(x, y);
+            data = Math.Atan2(v.Y, v.X);
             if (data < 0)
                 data += 2 * Math.PI;
         }
@@ -90,7 +88,7 @@ namespace MelsaTor
             return string.Format("(X: {0}, Y: {1}) = {2}r", v.X, v.Y, ToRadians());
         }
 
-        public static bool operator ==(Angle1 a, Angle1 b)
+        public static bool operator ==(RadianAngle a, RadianAngle b)
         {
             if (((object)a) == null || ((object)b) == null)
                 return false;
@@ -99,7 +97,7 @@ namespace MelsaTor
             return a.data == b.data;
         }
 
-        public static bool operator !=(Angle1 a, Angle1 b)
+        public static bool operator !=(RadianAngle a, RadianAngle b)
         {
             if (((object)a) == null || ((object)b) == null)
                 return true;
@@ -109,7 +107,7 @@ namespace MelsaTor
 
         public override bool Equals(object obj)
         {
-            return this == (Angle1)obj;
+            return this == (RadianAngle)obj;
         }
     }
 
