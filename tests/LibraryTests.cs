@@ -12,7 +12,7 @@ using static Sil3D.Tests.Near;
 
 namespace Sil3D.Tests
 {
-	// L4 polyhedra, L5 splines, L6 meshes, L8 logging, L9 the rest
+	// polyhedra, splines, meshes, logging and the rest
 	[Collection("Library")]
 	public class LibraryTests
 	{

@@ -13,7 +13,7 @@ using static Sil3D.Tests.Near;
 
 namespace Sil3D.Tests
 {
-	// L6 textures, L7 mouse input, L8 timers: Windows Forms work on an STA thread
+	// textures, mouse input, timers: Windows Forms work on an STA thread
 	[Collection("Library")]
 	public class LibraryUiTests
 	{

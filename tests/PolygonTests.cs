@@ -7,7 +7,7 @@ using static Sil3D.Tests.Near;
 
 namespace Sil3D.Tests
 {
-	// L2 clipping and L3 triangulation, through the GPC / trianglelib stand-in
+	// clipping and triangulation, through the GPC / trianglelib stand-in
 	[Collection("Library")]
 	public class PolygonTests
 	{
