@@ -122,7 +122,7 @@ namespace MelsaTor
                 vertices[0].locked = true;
                 vertices[vertices.Count - 1].locked = true;
             }
-            for (int numiterations = 0; numiterations < numIterations; numiterations++)
+            for (int iteration = 0; iteration < numIterations; iteration++)
             {
                 foreach (Vertex2 vertex in vertices)
                 {
@@ -131,7 +131,7 @@ namespace MelsaTor
                     {
                         vertex.laplacian -= convert.pos;
                     }
-                    vertex.laplacian /= (double)vertex.connectedVertices.Count;
+                    vertex.laplacian /= vertex.connectedVertices.Count;
                     vertex.laplacian += vertex.pos;
 
                     Vector2 n = vertex.Normal;
@@ -155,7 +155,7 @@ namespace MelsaTor
                         {
                             vertex.touchDouble += convert.targetCurvature;
                         }
-                        vertex.touchDouble /= (double)vertex.connectedVertices.Count;
+                        vertex.touchDouble /= vertex.connectedVertices.Count;
                     }
                     foreach (Vertex2 vertex in vertices)
                     {
@@ -175,14 +175,14 @@ namespace MelsaTor
                     {
                         vector += convert.pos;
                     }
-                    vector /= (double)vertex.connectedVertices.Count;
+                    vector /= vertex.connectedVertices.Count;
                     vertex.touchVector2 = vector + vertex.targetLaplacian;
                 }
                 foreach (Vertex2 vertex in vertices)
                 {
-                    Vector2 oldVertex = (vertex.pos + vertex.touchVector2) / 2.0;
+                    Vector2 newPos = (vertex.pos + vertex.touchVector2) / 2.0;
                     if (!vertex.locked)
-                        vertex.pos = oldVertex;
+                        vertex.pos = newPos;
                 }
 
             }
@@ -295,7 +295,7 @@ namespace MelsaTor
                 Vector2 c = Vector2.ZERO;
                 foreach (Vertex2 v in vertices)
                     c += v.pos;
-                c /= (double)vertices.Count;
+                c /= vertices.Count;
                 return c;
             }
         }
@@ -407,11 +407,11 @@ namespace MelsaTor
             {
                 Vertex2 v1 = vertices[count];
                 Vertex2 v2 = vertices[(count + 1) % vertices.Count];
-                double tNotUsed;
-                Vector2 closestPointForEdge = GeometryFuncs.NearestPointOnLineSegment(v1.pos, v2.pos, point, out tNotUsed);
-                if (tNotUsed < minDist)
+                double dist;
+                Vector2 closestPointForEdge = GeometryFuncs.NearestPointOnLineSegment(v1.pos, v2.pos, point, out dist);
+                if (dist < minDist)
                 {
-                    minDist = tNotUsed;
+                    minDist = dist;
                     closestPoint = closestPointForEdge;
                 }
             }

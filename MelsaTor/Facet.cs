@@ -111,7 +111,7 @@ namespace MelsaTor
 				foreach(Vertex v in Vertices)
 					center = center + v.pos;
 				
-				center = center / (double) Vertices.Count;
+				center = center / Vertices.Count;
 				
 				return center;
 			}
@@ -158,7 +158,7 @@ namespace MelsaTor
 			// A normalized cross product containing NaN falls back to +Z rather than leaving NaN
 			// in Normal.
 			if(Double.IsNaN(nor.X) || Double.IsNaN(nor.Y) || Double.IsNaN(nor.Z))
-				Normal = new Vector3(0,0,1);
+				Normal = Vector3.UNIT_Z;
 			else
 				Normal = nor;
 			

@@ -136,11 +136,11 @@ namespace MelsaTor
 				return newCPolygon;
 			}
 
-			int c_1 = handles.Count - 1;
+			int numSegments = handles.Count - 1;
 
 			if (Closed)
 			{
-				c_1++;
+				numSegments++;
 			}
 
 		    UniqueList<Vertex2> curvedVertices = new UniqueList<Vertex2>();
@@ -149,7 +149,7 @@ namespace MelsaTor
 			{
 			    h.associatedSmoothedEdges.Clear();
 			}
-			for (int i = 0; i < c_1; i++)
+			for (int i = 0; i < numSegments; i++)
 			{
 				var h0 = handles[i];
 				var h1 = handles[(i + 1) % handles.Count];
@@ -220,7 +220,7 @@ namespace MelsaTor
 				return newCPolygon;
 			}
 
-			for (int debugIteration = 0; debugIteration < 50; debugIteration++)
+			for (int iteration = 0; iteration < 50; iteration++)
 			{
 				foreach (var v in newCPolygon.vertices)
 				{
@@ -229,7 +229,7 @@ namespace MelsaTor
 					{
 						v.laplacian -= connVert.pos;
 					}
-					v.laplacian /= (double)v.connectedVertices.Count;
+					v.laplacian /= v.connectedVertices.Count;
 					v.laplacian = (v.laplacian + v.pos);
 					double length = Math.Pow(v.AverageEdgeLength, 0.5);
 					v.curvature = v.laplacian.Dot(v.Normal) / length;
@@ -286,7 +286,7 @@ namespace MelsaTor
 					{
 						targetSum += connected.pos;
 					}
-					targetSum /= (double)v.connectedVertices.Count;
+					targetSum /= v.connectedVertices.Count;
 					v.touchVector2 = targetSum + v.targetLaplacian;
 
 				}
@@ -452,10 +452,10 @@ namespace MelsaTor
 			{
 				double areaSum = 0.0f;
 
-				int bla = handles.Count;
+				int count = handles.Count;
 				for (int i = 0; i < handles.Count;i ++)
 				{
-					int next = (i + 1) % bla;
+					int next = (i + 1) % count;
 					areaSum += handles[i].position.X * handles[next].position.Y;
 					areaSum -= handles[i].position.Y * handles[next].position.X;
 				}
