@@ -26,10 +26,9 @@ namespace MelsaTor
 		{
 			get
 			{
-				Vector3 half = Side;
 				// Multiplies only the X and Y extents of Side, so the Z extent plays no part; a
 				// box with sides 2, 3 and 5 gives 6.
-				return half.X*Side.Y;
+				return Side.X*Side.Y;
 			}
 		}
 

@@ -78,10 +78,10 @@ namespace MelsaTor
 				}
 			}
 			
-			Vector2 v12 = new Vector2 (10 * maxSideLength, 0);
-			Vector2 v13 = new Vector2 (0, 10 * maxSideLength);
-			Vector2 v11 = new Vector2 (-10 * maxSideLength, -10 * maxSideLength);
-			return new Polygon (v12, v13, v11);
+			Vector2 right = new Vector2 (10 * maxSideLength, 0);
+			Vector2 top = new Vector2 (0, 10 * maxSideLength);
+			Vector2 bottomLeft = new Vector2 (-10 * maxSideLength, -10 * maxSideLength);
+			return new Polygon (right, top, bottomLeft);
 		}
 	}
 }

@@ -506,7 +506,7 @@ namespace MelsaTor
 			if (!is_degen2) {
 				line_exp2imp_2d(p3.X, p3.Y, p4.X, p4.Y, out b, out d, out f);
 			}
-			if (is_degen1 && is_degen2 != false) {
+			if (is_degen1 && is_degen2) {
 				if (p1.X == p3.X && p1.Y == p3.Y) {
 					ival = 1;
 					xint = p1.X;
@@ -793,8 +793,7 @@ namespace MelsaTor
 		public static Vector3 NearestPointOnPlane(Vector3 pt, Plane plane)
 		{
 			double d = plane.n.Dot(pt - plane.Origin);
-			Vector3 _t = plane.n * d;
-			return pt - _t;
+			return pt - plane.n * d;
 		}
 	
 		public static Vector2 NearestPointOnLineSegment(Vector2 p0, Vector2 p1, Vector2 p, out double distance)
@@ -932,8 +931,7 @@ namespace MelsaTor
         {
             Vector3 cp1, cp2;
             {
-                var tempVec = (b - a);
-                cp1 = tempVec.CrossProduct(p1 - a);
+                cp1 = (b - a).CrossProduct(p1 - a);
                 cp2 = (b - a).CrossProduct(p2 - a);
             }
             return cp1.Dot(cp2) >= 0;

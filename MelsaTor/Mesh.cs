@@ -298,7 +298,7 @@ namespace MelsaTor
                 //is it a triangle declaration?
                 else if(type == "f")
                 {
-                    //a mood of this format is this: v/t/n
+                    //a face of this format is this: v/t/n
                     //there's a space after each v/t/n triple, and there are always three
                     //of them
 

@@ -551,14 +551,13 @@ namespace MelsaTor
 				return;
 			}
 			int[] hole = new int[poly.num_contours];
-			IntPtr pHole = poly.hole;
 			System.Runtime.InteropServices.Marshal.Copy (poly.hole, hole, 0, poly.num_contours);
-			pHole = poly.contour;
+			IntPtr pContour = poly.contour;
 			for (int loop = 0; loop < poly.num_contours; loop++)
 			{
 				Contour2 contour = CreateContour ();
 				contour.isHole = hole[loop] != 0;
-				GpcWrapper.gpc_vertex_list contourList = (GpcWrapper.gpc_vertex_list) System.Runtime.InteropServices.Marshal.PtrToStructure(pHole, typeof(GpcWrapper.gpc_vertex_list));
+				GpcWrapper.gpc_vertex_list contourList = (GpcWrapper.gpc_vertex_list) System.Runtime.InteropServices.Marshal.PtrToStructure(pContour, typeof(GpcWrapper.gpc_vertex_list));
 				IntPtr pointer = contourList.vertex;
 				for (int vloop = 0; vloop < contourList.num_vertices; vloop++)
 				{
@@ -566,7 +565,7 @@ namespace MelsaTor
 					contour.AddVertex (new Vector2 (v.x, v.y));
 					pointer = (IntPtr)((long)pointer + System.Runtime.InteropServices.Marshal.SizeOf(v));
 				}
-				pHole = (IntPtr)((long)pHole + System.Runtime.InteropServices.Marshal.SizeOf(contourList));
+				pContour = (IntPtr)((long)pContour + System.Runtime.InteropServices.Marshal.SizeOf(contourList));
 			}
 		}
 		protected GpcWrapper.gpc_polygon GpcPolygon

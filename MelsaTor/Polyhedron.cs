@@ -453,17 +453,17 @@ namespace MelsaTor
 				
 				foreach(Facet tri in original.tesselatedTriangles)
 				{
-					Facet set = new Facet();
-					set.parent = this;
-					set.Normal = tri.Normal;
-					set.flipNormal = tri.flipNormal;
-					Contour3 newContour = set.CreateContour();
+					Facet newTri = new Facet();
+					newTri.parent = this;
+					newTri.Normal = tri.Normal;
+					newTri.flipNormal = tri.flipNormal;
+					Contour3 newContour = newTri.CreateContour();
 					foreach(Vertex v in tri.contours[0].Vertices)
 					{
 						newContour.Vertices.Add(Vertices[v.touchInt]);
-						set.Vertices.Add(Vertices[v.touchInt]);
+						newTri.Vertices.Add(Vertices[v.touchInt]);
 					}
-					re.tesselatedTriangles.Add(set);
+					re.tesselatedTriangles.Add(newTri);
 				}
 				//get edges and fix facet's and edges' references
 				foreach(Edge edge in original.Edges)
