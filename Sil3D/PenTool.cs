@@ -10,7 +10,7 @@ using System.Windows.Interop;
 using Tao.OpenGl;
 using Tao.DevIl;
 using Tao.Platform.Windows;
-using te = System.Windows.Forms;
+using WinForms = System.Windows.Forms;
 namespace Sil3D
 {
 	public class PenTool : Tool
@@ -31,14 +31,14 @@ namespace Sil3D
 		{
 			foreach (Sil3DEditorPanel editor in Program.window.editors)
 			{
-				editor.Cursor = te.Cursors.UpArrow;
+				editor.Cursor = WinForms.Cursors.UpArrow;
 			}
 		}
 		public override void OnDisable()
 		{
 			foreach (Sil3DEditorPanel editor in Program.window.editors)
 			{
-				editor.Cursor = te.Cursors.Default;
+				editor.Cursor = WinForms.Cursors.Default;
 			}
 		}
 
@@ -140,7 +140,7 @@ namespace Sil3D
 							handleA = spline.AddHandle(targetPos);
 							handleA.smoothingType = Spline.SmoothingType.Sharp;
 							handleA.segmentToNextHandleSmoothingType = Spline.SmoothingType.Sharp;
-							if (te.Control.ModifierKeys == te.Keys.Control)
+							if (WinForms.Control.ModifierKeys == WinForms.Keys.Control)
 							{
 								handleA.smoothingType = Spline.SmoothingType.Smooth;
 								handleA.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth;
@@ -148,7 +148,7 @@ namespace Sil3D
 							handleB = spline.AddHandle(targetPos);
 							handleB.smoothingType = Spline.SmoothingType.Sharp;
 							handleB.segmentToNextHandleSmoothingType = Spline.SmoothingType.Sharp;
-							if (te.Control.ModifierKeys == te.Keys.Control)
+							if (WinForms.Control.ModifierKeys == WinForms.Keys.Control)
 								handleB.smoothingType = Spline.SmoothingType.Smooth;
 							spline.Closed = false;
 							spline.GeneratePolygon();
@@ -181,7 +181,7 @@ namespace Sil3D
 								{
 									Spline.Handle h;
 									h = currentlyBuildingSilhouette.spline.handles.GetLast();
-									if (te.Control.ModifierKeys == te.Keys.Control)
+									if (WinForms.Control.ModifierKeys == WinForms.Keys.Control)
 									{
 										h.smoothingType = Spline.SmoothingType.Smooth;
 										Spline.Handle previous = currentlyBuildingSilhouette.spline.handles.GetCircularOffset(h, -1);
@@ -195,7 +195,7 @@ namespace Sil3D
 									}
 									h = currentlyBuildingSilhouette.spline.AddHandle(targetPos);
 									h.smoothingType = Spline.SmoothingType.Sharp;
-									if (te.Control.ModifierKeys == te.Keys.Control)
+									if (WinForms.Control.ModifierKeys == WinForms.Keys.Control)
 									{
 										h.smoothingType = Spline.SmoothingType.Smooth;
 										h.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth;
@@ -238,7 +238,7 @@ namespace Sil3D
 						Spline spline = currentlyBuildingSilhouette.spline;
 						Spline.Handle h = spline.handles[spline.handles.Count - 1];
 						Spline.Handle otherH = spline.handles.GetCircularOffset(h, -1);
-						if (te.Control.ModifierKeys == te.Keys.Control)
+						if (WinForms.Control.ModifierKeys == WinForms.Keys.Control)
 						{
 							h.smoothingType = Spline.SmoothingType.Smooth;
 							otherH.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth;
