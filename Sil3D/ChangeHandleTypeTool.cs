@@ -28,7 +28,7 @@ namespace Sil3D
 				Spline.Handle closestHandle = handles.ArgMin(h => h.position.DistanceSq(input.MouseWorldPos));
 				if (closestHandle == null)
 					return;
-				double twiceClosestHandleDistance = closestHandle.position.Distance(input.MouseWorldPos);
+				double closestHandleDistance = closestHandle.position.Distance(input.MouseWorldPos);
 
 				SilhouetteInstance closestHandleSil = silhouettes.First(s => s.spline.handles.Contains(closestHandle));
 
@@ -44,17 +44,17 @@ namespace Sil3D
 							if (d < minDist) { closestEdgeHandle = h; closestEdgeSil = sil; minDist = d; }
 						}
 
-				double distToClosestHandleSeg = closestHandle.position.Distance(input.MouseWorldPos);
-				if (distToClosestHandleSeg < minDist + 5 && distToClosestHandleSeg * input.Zoom < EDIT_HANDLE_DISTANCE)
+				double distToClosestHandle = closestHandle.position.Distance(input.MouseWorldPos);
+				if (distToClosestHandle < minDist + 5 && distToClosestHandle * input.Zoom < EDIT_HANDLE_DISTANCE)
 				{//We're closer to the handle than the closest edge
 					if (closestHandle.smoothingType == Spline.SmoothingType.Smooth) //if it's currently smooth
 						closestHandle.smoothingType = Spline.SmoothingType.Sharp; //then change to poly
 					else //if it's currently poly
 					{
 						closestHandle.smoothingType = Spline.SmoothingType.Smooth;
-						var nextHandle = closestHandleSil.spline.handles.GetCircularOffset(closestHandle, -1);
-						if (nextHandle.segmentToNextHandleSmoothingType == Spline.SmoothingType.Sharp && closestHandle.segmentToNextHandleSmoothingType == Spline.SmoothingType.Sharp)
-						{ nextHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth; closestHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth; }
+						var prevHandle = closestHandleSil.spline.handles.GetCircularOffset(closestHandle, -1);
+						if (prevHandle.segmentToNextHandleSmoothingType == Spline.SmoothingType.Sharp && closestHandle.segmentToNextHandleSmoothingType == Spline.SmoothingType.Sharp)
+						{ prevHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth; closestHandle.segmentToNextHandleSmoothingType = Spline.SmoothingType.Smooth; }
 					}
 
 					closestHandleSil.spline.UpdateHandleTypes();

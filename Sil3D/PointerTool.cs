@@ -269,10 +269,10 @@ namespace Sil3D
 					var sil = new Silhouette();
 					sil.projection = editor.OriginalProjectionMatrix;
 					sil.spline = spline;
-					Part editingSilhouetteLocal = null;
-					editingSilhouetteLocal = Program.window.SelectedParts[0];
-					sil.part = editingSilhouetteLocal;
-					editingSilhouetteLocal.ReceiveSilhouette(sil);
+					Part selectedPart = null;
+					selectedPart = Program.window.SelectedParts[0];
+					sil.part = selectedPart;
+					selectedPart.ReceiveSilhouette(sil);
 					Program.window.InvalidateAll();
 					Program.window.RebuildSelectedParts();
 					return;
@@ -325,7 +325,7 @@ namespace Sil3D
 				else {
 					SilhouetteInstance clickedSil = null;
 
-					double closestDistance = 30 / input.Zoom;
+					double closestDistance = SELECT_DISTANCE / input.Zoom;
 
 					foreach (var sil in localSilhouettes) {
 						if (sil.selectable) {
@@ -359,7 +359,7 @@ namespace Sil3D
 								Spline.Handle closestHandle = null;
 								SilhouetteInstance closestHandleSil = null;
 
-								double closestHandleDistance = 10 / input.Zoom;
+								double closestHandleDistance = HANDLE_SELECT_DISTANCE / input.Zoom;
 
 								foreach (var sil in localSilhouettes) {
 									if (sil.selected && sil.editable) {

@@ -115,11 +115,11 @@ namespace Sil3D
 				// Snaps to multiples of π/64: 0.1 rad divided by about 0.0491 is 2.04, which
 				// rounds to 2, giving about 0.098 rad.
 				Angle a = new Angle(newPos-boundingBox.Center);
-				double r2 = Math.PI/64;
+				double snapStep = Math.PI/64;
 				double n = a.ToRadians();
-				n/=r2;
+				n/=snapStep;
 				n = Math.Round(n);
-				n*=r2;
+				n*=snapStep;
 				r.angle = new Angle(n);
 			}
 			r.GenerateHandles(Handles.Count == 9);
