@@ -50,9 +50,9 @@ namespace Sil3D
 		public bool HasAncestor(ComponentInstance c)
 		{
 			// The loop begins at this instance, so an instance counts as its own ancestor.
-			for(ComponentInstance start=this;start!=null;start=start.parent)
+			for(ComponentInstance ancestor=this;ancestor!=null;ancestor=ancestor.parent)
 			{
-				if(start==c)return true;
+				if(ancestor==c)return true;
 			}
 			return false;
 		}
@@ -100,8 +100,8 @@ namespace Sil3D
 		{
 			return (object)a==null&&(object)b==null||
 				!((object)a==null||(object)b==null)&&
-				(object)a.Component==(object)b.Component&&
-				(object)a.componentReference==(object)b.componentReference&&
+				a.Component==b.Component&&
+				a.componentReference==b.componentReference&&
 				a.parent==b.parent;
 		}
 		public static bool operator != (ComponentInstance a,ComponentInstance b)

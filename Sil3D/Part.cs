@@ -270,10 +270,10 @@ namespace Sil3D {
 		public void GenerateVisualHull() {
 			// If we are not a root - defer to our root.
 			if(type != Type.Root) {
-                part3D = new Part3D(); // the root's model holds this part as its hole
-                Part citizenCane = Program.window.AllParts.FirstOrDefault(p => p.ID == targetId);
+                part3D = new Part3D(); // the root's model holds this part
+                Part rootPart = Program.window.AllParts.FirstOrDefault(p => p.ID == targetId);
 
-                if(citizenCane != null) citizenCane.GenerateVisualHull();
+                if(rootPart != null) rootPart.GenerateVisualHull();
                 return;
 			}
 

@@ -164,7 +164,7 @@ namespace Sil3D
                 }
 
                 if (NumPoints != 0) {
-                    final /= (double)NumPoints;
+                    final /= NumPoints;
                 }
 
                 return final;
@@ -359,7 +359,7 @@ namespace Sil3D
                 return;
             }
 
-            double d = Length() / (double)(newNumPoints - 1);
+            double d = Length() / (newNumPoints - 1);
 
             List<Vector3> newPoints = new List<Vector3>();
 
@@ -856,7 +856,7 @@ namespace Sil3D
 
         public Vector3 ViewingDirection {
             get {
-                return (projection.RotationPart * new Vector3(0, 0, 1)).NormalizedCopy();
+                return (projection.RotationPart * Vector3.UNIT_Z).NormalizedCopy();
             }
         }
 
@@ -913,9 +913,9 @@ namespace Sil3D
 
         public Polygon GeneratePolygon() {
             Polygon ret = new Polygon();
-            Contour2 ret2 = ret.CreateContour();
+            Contour2 contour = ret.CreateContour();
             foreach (SilhouetteSegment s in segments) {
-                ret2.AddVertex(s.a);
+                contour.AddVertex(s.a);
             }
             return ret;
         }
